@@ -1,0 +1,265 @@
+using Newtonsoft.Json;
+using RestSharp;
+using RxSolutionSyncApp.GenericTasks;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace RxSolutionSyncApp.APISyncTasks
+{
+    /// <summary>
+    /// Uploads unsynced rows of intf_stock_issue to the gateway, then marks them synced and clears
+    /// old records through NewRecordsCheck.
+    /// </summary>
+    class SyncStockIssue
+    {
+        public async Task Syncstockissued()
+        {
+            await Task.Run(() =>
+            {
+
+                string GATEWAY_URL = Config.Default.GATEWAY_URL;
+                string FACILITY_CODE = Config.Default.FACILITY_CODE;
+                string SOFTWARE = "RxSolution";
+
+                string LOCAL_DATABASE = Config.Default.LOCAL_DATABASE;
+                string DATABASE_SOURCE = Config.Default.DATABASE_SOURCE;
+                string DATABASE_USER_NAME = Config.Default.DATABASE_USER_NAME;
+                string DATABASE_PASSWORD = Config.Default.DATABASE_PASSWORD;
+
+                Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                string storedtoken = configFile.AppSettings.Settings["token"].Value;
+                string error;
+
+                if (string.IsNullOrEmpty(configFile.AppSettings.Settings["api_key"].Value))
+                {
+                    error = "WARNING: API KEY NOT ACTIVATED. PLEASE CONTACT ADMINISTRATOR";
+                    service.WriteToFile(error);
+                    return;
+                }
+
+                if (string.IsNullOrEmpty(storedtoken))
+                {
+                    error = "WARNING: ERROR OCCURED WHILE GENERATING TOKEN. PLEASE CONTACT ADMINISTRATOR";
+                    service.WriteToFile(error);
+                    return;
+                }
+
+                DateConverter dc = new DateConverter();
+                NewRecordsCheck TransfersRecordNo = new NewRecordsCheck();
+
+                // The page count comes from NewIssuesCount rounded up to whole pages of 50, so 51
+                // new rows give 2 passes and 0 rows give 0.
+                int pages = (int)Math.Ceiling(TransfersRecordNo.NewIssuesCount() / 50.0);
+                int page = 1;
+
+                var allIds = new List<String>();
+
+                // With no pages the task logs and ends before any request, so an empty table sends
+                // nothing.
+                if (pages <= 0)
+                {
+                    service.WriteToFile("INFO: No Stock Issue Data to Synchronize !!!");
+                    return;
+                }
+
+                do
+                {
+                    try
+                    {
+
+                        // The query has no paging, so each pass reads every row still at
+                        // sync_status 0, not a slice of 50.
+                        DataTable stockIssue = GetData("SELECT [intf_issue_id],[intf_facility_code],[timestamp],[issue_number],[requisition_number],[issue_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM intf_stock_issue WHERE [sync_status] = 0");
+
+                        var allIndividualStockIssueListJsonStrings = new List<String>();
+                        var allStockIssueListJsonStrings = new List<String>();
+
+                        for (int g = 0; g < stockIssue.Rows.Count; g++)
+                        {
+                            // Ids collect across passes in one list, so after a later pass it also
+                            // holds ids marked on an earlier pass.
+                            allIds.Add(Convert.ToString(stockIssue.Rows[g]["intf_issue_id"]));
+
+                            // A missing column value comes back as DBNull, not null, so these
+                            // checks pass it on to the converters.
+                            var jsonobj = new
+                            {
+                                FacilityCode = FACILITY_CODE,
+                                Source = SOFTWARE,
+                                ProductCode = (stockIssue.Rows[g]["intf_product_code"] == null) ? stockIssue.Rows[g]["intf_product_code"] :
+                                   Convert.ToString(stockIssue.Rows[g]["intf_product_code"]),
+                                IssueDate = (stockIssue.Rows[g]["issue_date"] == null) ? stockIssue.Rows[g]["issue_date"] :
+                                    Convert.ToDateTime(stockIssue.Rows[g]["issue_date"]).ToString("yyyy-MM-dd"),
+                                IssueNote = (stockIssue.Rows[g]["issue_number"] == null) ? stockIssue.Rows[g]["issue_number"] :
+                                    Convert.ToString(stockIssue.Rows[g]["issue_number"]),
+                                BatchCode = (stockIssue.Rows[g]["batch_number"] == null) ? stockIssue.Rows[g]["batch_number"] :
+                                    Convert.ToString(stockIssue.Rows[g]["batch_number"]),
+                                RequisitionNo = (stockIssue.Rows[g]["requisition_number"] == null) ? stockIssue.Rows[g]["requisition_number"] :
+                                    Convert.ToString(stockIssue.Rows[g]["requisition_number"]),
+                                Quantity = (stockIssue.Rows[g]["quantity"] == null) ? stockIssue.Rows[g]["quantity"] :
+                                    Convert.ToInt32(stockIssue.Rows[g]["quantity"]),
+                                ExpiryDate = (stockIssue.Rows[g]["expiry_date"] == null) ? stockIssue.Rows[g]["expiry_date"] :
+                                    Convert.ToDateTime(stockIssue.Rows[g]["expiry_date"]).ToString("yyyy-MM-dd"),
+                                Timestamp = (stockIssue.Rows[g]["timestamp"] == null) ? stockIssue.Rows[g]["timestamp"] :
+                                    Convert.ToDateTime(stockIssue.Rows[g]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss"),
+
+                            };
+
+                            string stockList = JsonConvert.SerializeObject(jsonobj, Formatting.Indented);
+                            allIndividualStockIssueListJsonStrings.Add(stockList);
+
+                        }
+
+                        allStockIssueListJsonStrings.AddRange(allIndividualStockIssueListJsonStrings);
+                        string allJoinedStockIssueJsonStrings = "[" + String.Join(",", allStockIssueListJsonStrings) + "]";
+                        string joinedID = String.Join(",", allIds);
+
+                        string systemroute = "GENERAL";
+                        string tokenV1 = service.Decrypt(storedtoken);
+
+                        // The envelope is built by string concatenation, so the token and route go
+                        // into the JSON as they are, without escaping.
+                        string json = "{\"required\":[{\"destination\":\"stockissue\",\"systemroute\":\"" + systemroute + "\",\"token\":\"" + tokenV1 + "\",\"items\":" + allJoinedStockIssueJsonStrings + "}]}";
+
+                        RestClient client = new RestClient(GATEWAY_URL);
+                        // A timeout of -1 lets the request wait with no limit.
+                        client.Timeout = -1;
+                        var request = new RestRequest(Method.POST);
+                        request.AddHeader("Content-Type", "application/json; charset=utf-8");
+                        request.AddParameter("application/json", json, ParameterType.RequestBody);
+
+                        try
+                        {
+                            IRestResponse response = client.Execute(request);
+
+                            // The reply must be JSON with data and returnCode; an empty or odd
+                            // body lands in the catch below and only logs the message.
+                            DictionaryData dictObj = JsonConvert.DeserializeObject<DictionaryData>(response.Content); ;
+                            string rContent = dictObj.Data;
+                            string errorCode = dictObj.Code;
+
+                            // The access-denied text in data is checked before the code, so that
+                            // reply never marks rows synced.
+                            if (rContent == "Endpoint Access Denied")
+                            {
+                                string accessDenial = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
+                                service.WriteToFile(accessDenial);
+                            }
+                            else if (errorCode == "200")
+                            {
+                                //create a file to log some API response
+                                try
+                                {
+                                    string rCode = DateTime.Now.ToString() + ": INFO - Stock Issue data Uploaded: ";
+                                    service.WriteToFile(rCode);
+                                    service.WriteToFile(rCode);
+
+                                    // Rows are marked synced only after the gateway answers 200,
+                                    // and then old records are cleared.
+                                    updateStockIssueTable(allIds);
+                                    NewRecordsCheck deleteRecordsDetails = new NewRecordsCheck();
+                                    deleteRecordsDetails.deleteRecord("[intf_stock_issue]");
+                                }
+                                catch (Exception e)
+                                {
+                                    string rError = DateTime.Now.ToString() + ": ERROR - " + e.StackTrace;
+                                    service.WriteToFile(rError);
+                                }
+                            }
+                            else
+                            {
+                                string rError = DateTime.Now.ToString() + ": ERROR - " + response.Content;
+                                service.WriteToFile(rError);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            service.WriteToFile(ex.Message);
+                        }
+                        // The page only advances when no exception escapes this try, so a failure
+                        // in the outer block repeats the same page.
+                        page++;
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex);
+                    }
+
+                } while (page <= pages);
+
+            });
+        }
+        /// <summary>
+        /// Fills a DataTable from the local database with the given query; the connection opens and
+        /// closes inside Fill.
+        /// </summary>
+        private DataTable GetData(string query)
+        {
+            SqlCommand cmd = new SqlCommand(query);
+            using (SqlConnection con = new SqlConnection(config.DatabaseConnection.getLocalConnectionString()))
+            {
+                using (SqlDataAdapter sda = new SqlDataAdapter())
+                {
+                    cmd.Connection = con;
+                    sda.SelectCommand = cmd;
+                    using (DataTable dt = new DataTable())
+                    {
+                        sda.Fill(dt);
+                        return dt;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets sync_status to 1 for each id, one UPDATE per id on a single open connection; each
+        /// id must parse as an int.
+        /// </summary>
+        public void updateStockIssueTable(List<string> ProductBatches)
+        {
+            try
+            {
+                SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
+                conn.Open();
+                for (int i = 0; i < ProductBatches.Count; i++)
+                {
+                    SqlCommand command = new SqlCommand("UPDATE [intf_stock_issue] SET sync_status = 1 WHERE intf_issue_id = @id", conn);
+
+                    int productBatch = Convert.ToInt32(ProductBatches[i].ToString());
+
+                    command.Parameters.AddWithValue("@id", productBatch);
+
+                    command.ExecuteNonQuery();
+                }
+                conn.Close();
+
+                string txtLogs = "Stock Issue Sync Status updated successfully";
+                service.WriteToFile(txtLogs);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex);
+            }
+        }
+        /// <summary>
+        /// Shape of the gateway reply: data, returnCode and returnMessage, all read as strings.
+        /// </summary>
+        public class DictionaryData
+        {
+            [JsonProperty("data")]
+            public String Data { get; set; }
+
+            [JsonProperty("returnCode")]
+            public String Code { get; set; }
+
+            [JsonProperty("returnMessage")]
+            public String Message { get; set; }
+        }
+        private ModifyLocalSettings service = new ModifyLocalSettings();
+    }
+}

@@ -1,0 +1,242 @@
+using Newtonsoft.Json;
+using RestSharp;
+using RxSolutionSyncApp.config;
+using RxSolutionSyncApp.GenericTasks;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using System.Timers;
+
+namespace RxSolutionSyncApp.APISyncTasks
+{
+    class SyncStockReturn
+    {
+        public async Task Syncstockreturned()
+        {
+            await Task.Run(() =>
+            {
+                var url = Config.Default.GATEWAY_URL;
+                var FacilityCode = Config.Default.FACILITY_CODE;
+                var application = "RxSolution";
+                var database_local = Config.Default.LOCAL_DATABASE;
+                var database_source = Config.Default.DATABASE_SOURCE;
+                var database_user = Config.Default.DATABASE_USER_NAME;
+                var database_pass = Config.Default.DATABASE_PASSWORD;
+                Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                var tokenValue = configuration.AppSettings.Settings["token"].Value;
+                if (string.IsNullOrEmpty(configuration.AppSettings.Settings["api_key"].Value))
+                {
+                    var errorMessage = "WARNING: API KEY NOT ACTIVATED. PLEASE CONTACT ADMINISTRATOR";
+                    service.WriteToFile(errorMessage);
+                    return;
+
+                }
+                else if (string.IsNullOrEmpty(tokenValue))
+                {
+                    var errorMessage = "WARNING: ERROR OCCURED WHILE GENERATING TOKEN. PLEASE CONTACT ADMINISTRATOR";
+                    service.WriteToFile(errorMessage);
+                    return;
+                }
+                var dateconverter = new DateConverter();
+                // Number of passes is the pending count divided by 50, rounded up: 120 pending
+                // returns gives 3 passes, 50 gives 1, 0 gives 0 and exits below.
+                var Requiredcount = (int)Math.Ceiling((decimal)new NewRecordsCheck().NewReturnCount() / 50);
+                var iRet = 1;
+                List<String> returnids = new List<string>();
+                if (Requiredcount <= 0)
+                {
+                    service.WriteToFile("INFO: No Stock Return Data to Synchronize !!!");
+                    return;
+                }
+                do
+                {
+                    try
+                    {
+                        // The query has no row limit, so every pass of the outer loop reads and
+                        // posts all rows still at sync_status 0, not a batch of 50; a later pass
+                        // only sends rows that an earlier pass left unmarked.
+                        DataTable returndataTable = GetData("SELECT [intf_return_id],[intf_facility_code],[timestamp],[return_number],[return_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM [intf_stock_return] WHERE [sync_status] = 0");
+                        List<string> rows = new List<string>();
+                        List<string> totalrows = new List<string>();
+
+                        for (int x = 0; x < returndataTable.Rows.Count; x++)
+                        {
+                            // Ids accumulate across passes because returnids is declared outside
+                            // the loop, so a successful pass marks every id collected so far,
+                            // including ids from earlier failed passes.
+                            returnids.Add(Convert.ToString(returndataTable.Rows[x]["intf_return_id"]));
+                            var row = JsonConvert.SerializeObject(new
+                            {
+                                facilityCode = FacilityCode,
+                                application = application,
+                                entryNumber = returndataTable.Rows[x]["return_number"] == DBNull.Value ? returndataTable.Rows[x]["return_number"] : Convert.ToString(returndataTable.Rows[x]["return_number"]),
+                                entryDate = returndataTable.Rows[x]["return_date"] == DBNull.Value ? returndataTable.Rows[x]["return_date"] : Convert.ToDateTime(returndataTable.Rows[x]["return_date"]).ToString("yyyy-MM-dd"),
+                                itemCode = returndataTable.Rows[x]["intf_product_code"] == DBNull.Value ? returndataTable.Rows[x]["intf_product_code"] : Convert.ToString(returndataTable.Rows[x]["intf_product_code"]),
+                                batchNumber = returndataTable.Rows[x]["batch_number"] == DBNull.Value ? returndataTable.Rows[x]["batch_number"] : Convert.ToString(returndataTable.Rows[x]["batch_number"]),
+                                unitCode = returndataTable.Rows[x]["intf_unit_code"] == DBNull.Value ? returndataTable.Rows[x]["intf_unit_code"] : Convert.ToString(returndataTable.Rows[x]["intf_unit_code"]),
+                                quantity = returndataTable.Rows[x]["quantity"] == DBNull.Value ? returndataTable.Rows[x]["quantity"] : Convert.ToInt32(returndataTable.Rows[x]["quantity"]),
+                                timestamp = returndataTable.Rows[x]["timestamp"] == DBNull.Value ? returndataTable.Rows[x]["timestamp"] : Convert.ToDateTime(returndataTable.Rows[x]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss"),
+                            }, Newtonsoft.Json.Formatting.Indented);
+                            rows.Add(row);
+                        }
+
+                        totalrows.AddRange(rows);
+
+                        // Each row is already serialized JSON, so the array is built by joining
+                        // text rather than serializing a list, which would escape the rows as
+                        // strings.
+                        var items = @"[" + string.Join(",", totalrows) + @"]";
+
+                        var systemroute = "GENERAL";
+                        var token = service.Decrypt(tokenValue);
+                        // The token is inserted unescaped into hand-built JSON, so a quote or
+                        // backslash in the decrypted token would break the body.
+                        var body = @"{""required"":[{""destination"":"+ @"""stockreturn""" + "," + @"""systemroute"":" + @"""" + systemroute + @"""" + "," +
+                                                                                         @"""token"":" + @"""" + token + @"""" + "," + @"""items"":" + items + @"}]}";
+
+                        var client = new RestClient(url);
+                        // A timeout of -1 means the request waits with no time limit.
+                        client.Timeout = -1;
+                        var request = new RestRequest(Method.POST);
+                        request.AddHeader("Content-Type", "application/json; charset=utf-8");
+                        request.AddParameter("application/json", body, ParameterType.RequestBody);
+                        
+                        try
+                        {
+                            IRestResponse response = client.Execute(request);
+
+                            // If the response has no content, deserialization yields null and the
+                            // next line throws; the inner catch logs only the message and the pass
+                            // still counts.
+                            DictionaryData dictionarydata = JsonConvert.DeserializeObject<DictionaryData>(response.Content);
+                            var jsondatas = dictionarydata.Data;
+                            var JsonCode = dictionarydata.Code;
+                            // The access-denied text is checked before the code, so that reply is
+                            // logged as info and no rows are marked.
+                            if (jsondatas == "Endpoint Access Denied")
+                            {
+                                var errorMessage = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
+                                service.WriteToFile(errorMessage);
+                            }
+                            else if (JsonCode == "200")
+                            {
+                                try
+                                {
+                                    var logmessage = DateTime.Now.ToString() + ": INFO - Stock Return data Uploaded: "; 
+                                    service.WriteToFile(logmessage);
+                                    // The same upload message is written to the log twice.
+                                    service.WriteToFile(logmessage);
+                                    // Rows are marked synchronized before cleanup so the delete
+                                    // step can act on them; if marking fails it is caught inside
+                                    // the method, and cleanup still runs.
+                                    this.updateStockReturnTable(returnids);
+
+                                    new NewRecordsCheck().deleteRecord("[intf_stock_return]");
+                                }
+                                catch (Exception e)
+                                {
+                                    var logmessage = DateTime.Now.ToString() + ": ERROR - " + e.StackTrace;
+                                    service.WriteToFile(logmessage);
+                                }
+                            }
+                            else
+                            {
+                                var logmessage = DateTime.Now.ToString() + ": ERROR - " + response.Content;
+                                service.WriteToFile(logmessage);
+                            }
+
+
+
+
+                        }
+                        catch (Exception ex)
+                        {
+                            service.WriteToFile(ex.Message);
+                        }
+
+                        // The counter advances whether the post succeeded or not, so the loop
+                        // always ends after Requiredcount passes.
+                        iRet++;
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e);
+                        iRet++;
+                    }
+                }
+                while (iRet <= Requiredcount);
+            });
+        }
+        /// <summary>
+        /// The table is returned after its using block has disposed it; the caller still reads its
+        /// rows.
+        /// </summary>
+        private DataTable GetData(string query)
+        {
+            SqlCommand cmd = new SqlCommand(query);
+            using (SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString()))
+            {
+                using (SqlDataAdapter sda = new SqlDataAdapter())
+                {
+                    cmd.Connection = con;
+                    sda.SelectCommand = cmd;
+                    using (DataTable dt = new DataTable())
+                    {
+                        sda.Fill(dt);
+                        return dt;
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// Takes the return ids as strings and parses each as an int; a non-numeric id throws and
+        /// stops the remaining updates, and the error goes only to the console.
+        /// </summary>
+        public void updateStockReturnTable(List<String> ProductBatches)
+        {
+            try
+            {
+                SqlConnection conn = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                conn.Open();
+
+                // One UPDATE per id on a single open connection, without a transaction, so a
+                // failure partway leaves earlier rows marked.
+                for (int i = 0; i < ProductBatches.Count; i++)
+                {
+                    SqlCommand cmd = new SqlCommand("UPDATE [intf_stock_return] SET sync_status = 1 WHERE intf_return_id = @id", conn);
+                    var intvalue = Convert.ToInt32(ProductBatches[i].ToString());
+                    cmd.Parameters.AddWithValue("@id", intvalue);
+                    cmd.ExecuteNonQuery();
+                }
+                conn.Close();
+                var message = "Stock Returns Sync Status updated successfully";
+                service.WriteToFile(message);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+            }
+        }
+        ModifyLocalSettings service = new ModifyLocalSettings();
+        /// <summary>
+        /// Shape of the gateway reply; only Data and Code drive the flow, Message is read but not
+        /// used.
+        /// </summary>
+        public class DictionaryData
+        {
+            [JsonProperty("data")]
+            public string Data { get; set; }
+
+            [JsonProperty("returnCode")]
+            public string Code { get; set; }
+
+            [JsonProperty("returnMessage")]
+            public string Message { get; set; }
+
+        }
+    }
+}
