@@ -6,7 +6,6 @@ using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
-using RxSolutionSyncApp.ConfigTables;
 using RxSolutionSyncApp.config;
 using RestSharp;
 

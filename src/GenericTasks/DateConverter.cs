@@ -1,0 +1,6 @@
+namespace RxSolutionSyncApp.GenericTasks
+{
+    class DateConverter
+    {
+    }
+}

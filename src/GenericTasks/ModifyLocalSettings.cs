@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace RxSolutionSyncApp.GenericTasks
+{
+    class ModifyLocalSettings
+    {
+        private static readonly object logLock = new object();
+
+        /// <summary>
+        /// Appends the message as one line to today's log file in the Logs folder beside the program.
+        /// </summary>
+        public void WriteToFile(string Message)
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
+            Directory.CreateDirectory(path);
+            string filepath = Path.Combine(path, "ServiceLog_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+            lock (logLock)
+            {
+                File.AppendAllText(filepath, Message + Environment.NewLine);
+            }
+        }
+
+        /// <summary>
+        /// The token setting holds the token as Base64 of its UTF-8 bytes.
+        /// </summary>
+        public string Decrypt(string cipherText)
+        {
+            if (string.IsNullOrEmpty(cipherText))
+            {
+                return "";
+            }
+            return Encoding.UTF8.GetString(Convert.FromBase64String(cipherText));
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RxSolutionSyncApp.models
+{
+    class StoreStock
+    {
+    }
+}
