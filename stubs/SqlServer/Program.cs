@@ -216,6 +216,7 @@ namespace SqlServerStub
                 return;
             }
             long call = Scalar("SELECT IFNULL(MAX(call_id), 0) + 1 FROM rpc_calls");
+            Record(call, procedure, null, null, null);
             foreach (var (parameter, value) in parameters)
             {
                 if (value is List<object[]> rows)
