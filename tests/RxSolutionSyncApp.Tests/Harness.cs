@@ -42,13 +42,14 @@ namespace RxSolutionSyncApp.Tests
             Directory.CreateDirectory(Output);
             string catalog = Path.Combine(Root, "catalog.json");
             File.WriteAllText(catalog, CatalogJson);
-            int sqlPort = FreePort(), gatewayPort = FreePort();
-            new Thread(() => SqlServerStub.Program.Main(new[] { sqlPort.ToString(), Data })) { IsBackground = true }.Start();
-            new Thread(() => GatewayStub.Program.Main(new[] { Token, catalog, Output, gatewayPort.ToString() })) { IsBackground = true }.Start();
-            Config.Default["DATABASE_SOURCE"] = "127.0.0.1," + sqlPort;
-            Config.Default["GATEWAY_URL"] = "http://127.0.0.1:" + gatewayPort + "/";
-            WaitFor(sqlPort);
-            WaitFor(gatewayPort);
+            // The threads get no static field of this class, which is still being initialised.
+            string[] sqlArgs = { FreePort().ToString(), Data }, gatewayArgs = { Token, catalog, Output, FreePort().ToString() };
+            new Thread(() => SqlServerStub.Program.Main(sqlArgs)) { IsBackground = true }.Start();
+            new Thread(() => GatewayStub.Program.Main(gatewayArgs)) { IsBackground = true }.Start();
+            Config.Default["DATABASE_SOURCE"] = "127.0.0.1," + sqlArgs[0];
+            Config.Default["GATEWAY_URL"] = "http://127.0.0.1:" + gatewayArgs[3] + "/";
+            WaitFor(int.Parse(sqlArgs[0]));
+            WaitFor(int.Parse(gatewayArgs[3]));
             return true;
         }
 
