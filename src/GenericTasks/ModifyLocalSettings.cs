@@ -23,15 +23,19 @@ namespace RxSolutionSyncApp.GenericTasks
         }
 
         /// <summary>
-        /// The token setting holds the token as Base64 of its UTF-8 bytes.
+        /// The token setting holds the token as Base64 of its UTF-8 bytes; a value that is not Base64
+        /// gives an empty token, which the gateway refuses.
         /// </summary>
         public string Decrypt(string cipherText)
         {
-            if (string.IsNullOrEmpty(cipherText))
+            try
+            {
+                return Encoding.UTF8.GetString(Convert.FromBase64String(cipherText ?? ""));
+            }
+            catch (FormatException)
             {
                 return "";
             }
-            return Encoding.UTF8.GetString(Convert.FromBase64String(cipherText));
         }
     }
 }

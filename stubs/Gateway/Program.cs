@@ -28,7 +28,7 @@ namespace GatewayStub
             {
                 HttpListenerContext context = listener.GetContext();
                 string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                var (data, code, message) = Answer(body, token, catalog, output);
+                var (data, code, message) = Read(body, token, catalog, output);
                 Console.WriteLine($"{code}: {message}");
                 byte[] reply = Encoding.UTF8.GetBytes(new JsonObject { ["data"] = data, ["returnCode"] = code, ["returnMessage"] = message }.ToJsonString());
                 context.Response.ContentType = "application/json; charset=utf-8";
@@ -37,17 +37,20 @@ namespace GatewayStub
             }
         }
 
-        static (string, string, string) Answer(string body, string token, string catalog, string output)
+        static (string, string, string) Read(string body, string token, string catalog, string output)
         {
-            JsonNode request;
             try
             {
-                request = JsonNode.Parse(body)?["required"]?[0];
+                return Answer(JsonNode.Parse(body)?["required"]?[0], token, catalog, output);
             }
-            catch (JsonException e)
+            catch (Exception e) when (e is JsonException || e is InvalidOperationException)
             {
-                return (null, "400", "The body is not JSON: " + e.Message);
+                return (null, "400", "The body can't be read: " + e.Message);
             }
+        }
+
+        static (string, string, string) Answer(JsonNode request, string token, string catalog, string output)
+        {
             if (request is not JsonObject)
             {
                 return (null, "400", "The body has no required[0] object");

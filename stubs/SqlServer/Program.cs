@@ -86,8 +86,9 @@ namespace SqlServerStub
                     Send(((MemoryStream)w.BaseStream).ToArray());
                 }
             }
-            catch (Exception e) when (e is IOException || e is SocketException)
+            catch (Exception e)
             {
+                Console.WriteLine("connection closed: " + e.Message);
             }
             finally
             {
