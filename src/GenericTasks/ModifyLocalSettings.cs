@@ -6,8 +6,6 @@ namespace RxSolutionSyncApp.GenericTasks
 {
     class ModifyLocalSettings
     {
-        private static readonly object logLock = new object();
-
         /// <summary>
         /// Appends the message as one line to today's log file in the Logs folder beside the program.
         /// </summary>
@@ -16,10 +14,7 @@ namespace RxSolutionSyncApp.GenericTasks
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
             Directory.CreateDirectory(path);
             string filepath = Path.Combine(path, "ServiceLog_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
-            lock (logLock)
-            {
-                File.AppendAllText(filepath, Message + Environment.NewLine);
-            }
+            File.AppendAllText(filepath, Message + Environment.NewLine);
         }
 
         /// <summary>
@@ -30,7 +25,7 @@ namespace RxSolutionSyncApp.GenericTasks
         {
             try
             {
-                return Encoding.UTF8.GetString(Convert.FromBase64String(cipherText ?? ""));
+                return Encoding.UTF8.GetString(Convert.FromBase64String(cipherText));
             }
             catch (FormatException)
             {

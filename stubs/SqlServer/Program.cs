@@ -395,8 +395,7 @@ namespace SqlServerStub
             return s.Length > 100 ? s.Substring(0, 100) + "..." : s;
         }
 
-        static string Json(object value) => JsonSerializer.Serialize(value is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : value,
-            new JsonSerializerOptions { Converters = { new DateTimeText() } });
+        static string Json(object value) => JsonSerializer.Serialize(value, new JsonSerializerOptions { Converters = { new DateTimeText() } });
 
         class DateTimeText : System.Text.Json.Serialization.JsonConverter<DateTime>
         {
@@ -431,7 +430,6 @@ namespace SqlServerStub
         {
             public byte Type;
             public int Size;
-            public byte Scale;
             public bool Default;
             public List<TypeInfo> Columns;
         }
@@ -443,16 +441,8 @@ namespace SqlServerStub
             var t = new TypeInfo { Type = Byte() };
             switch (t.Type)
             {
-                case 0x30: case 0x32: t.Size = 1; break;
-                case 0x34: t.Size = 2; break;
-                case 0x38: case 0x3B: t.Size = 4; break;
-                case 0x7F: case 0x3E: case 0x3D: t.Size = 8; break;
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24: t.Size = Byte(); break;
-                case 0x6A: case 0x6C: t.Size = Byte(); Byte(); t.Scale = Byte(); break;
-                case 0x28: break;
-                case 0x2A: t.Scale = Byte(); break;
-                case 0xE7: case 0xA7: case 0xEF: case 0xAF: t.Size = UInt16(); Position += 5; break;
-                case 0xA5: case 0xAD: t.Size = UInt16(); break;
+                case 0x26: case 0x68: case 0x6D: case 0x2A: t.Size = Byte(); break; // datetime2 (0x2A): its scale
+                case 0xE7: t.Size = UInt16(); Position += 5; break;
                 case 0xF3:
                     BVarChar(); BVarChar(); BVarChar();
                     t.Columns = new List<TypeInfo>();
@@ -477,6 +467,10 @@ namespace SqlServerStub
             return t;
         }
 
+        /// <summary>
+        /// nvarchar (max too), int and bigint, float, bit, datetime2 (a DataTable's DateTime column), and a
+        /// table-valued parameter's rows.
+        /// </summary>
         object Value(TypeInfo t)
         {
             if (t.Type == 0xF3)
@@ -488,56 +482,33 @@ namespace SqlServerStub
                 }
                 return rows;
             }
-            bool text = t.Type == 0xE7 || t.Type == 0xA7 || t.Type == 0xEF || t.Type == 0xAF;
-            bool binary = t.Type == 0xA5 || t.Type == 0xAD;
-            if (text || binary)
+            if (t.Type == 0xE7)
             {
-                byte[] bytes;
-                if (t.Size == 0xFFFF)
-                {
-                    ulong total = BitConverter.ToUInt64(Bytes(8));
-                    if (total == ulong.MaxValue) return null;
-                    var all = new MemoryStream();
-                    for (int chunk = Int32(); chunk != 0; chunk = Int32()) all.Write(Bytes(chunk));
-                    bytes = all.ToArray();
-                }
-                else
+                if (t.Size != 0xFFFF)
                 {
                     int length = UInt16();
-                    if (length == 0xFFFF) return null;
-                    bytes = Bytes(length);
+                    return length == 0xFFFF ? null : Encoding.Unicode.GetString(Bytes(length));
                 }
-                if (binary) return bytes;
-                return t.Type == 0xE7 || t.Type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
+                if (BitConverter.ToUInt64(Bytes(8)) == ulong.MaxValue) return null;
+                var all = new MemoryStream();
+                for (int chunk = Int32(); chunk != 0; chunk = Int32()) all.Write(Bytes(chunk));
+                return Encoding.Unicode.GetString(all.ToArray());
             }
-            bool fixedSize = t.Type is 0x30 or 0x32 or 0x34 or 0x38 or 0x3B or 0x7F or 0x3E or 0x3D;
-            int size = fixedSize ? t.Size : Byte();
+            int size = Byte();
             if (size == 0) return null;
             byte[] v = Bytes(size);
             switch (t.Type)
             {
-                case 0x30: case 0x34: case 0x38: case 0x7F: case 0x26:
-                    return size == 1 ? v[0] : size == 2 ? BitConverter.ToInt16(v) : size == 4 ? BitConverter.ToInt32(v) : BitConverter.ToInt64(v);
-                case 0x32: case 0x68: return v[0] != 0;
-                case 0x3B: case 0x3E: case 0x6D: return size == 4 ? BitConverter.ToSingle(v) : BitConverter.ToDouble(v);
-                case 0x3D: case 0x6F:
-                    return size == 4 ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(v)).AddMinutes(BitConverter.ToUInt16(v, 2))
-                        : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(v)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(v, 4) * 10 / 3.0));
-                case 0x6E:
-                    return (size == 4 ? BitConverter.ToInt32(v) : ((long)BitConverter.ToInt32(v) << 32) | BitConverter.ToUInt32(v, 4)) / 10000m;
-                case 0x6A: case 0x6C:
-                    var magnitude = new System.Numerics.BigInteger(v[1..], isUnsigned: true);
-                    decimal number = (decimal)magnitude / (decimal)Math.Pow(10, t.Scale);
-                    return v[0] == 1 ? number : -number;
-                case 0x24: return new Guid(v);
-                case 0x28: return new DateTime(1, 1, 1).AddDays(v[0] | v[1] << 8 | v[2] << 16);
-                case 0x2A:
-                    var ticks = new byte[8];
-                    Array.Copy(v, ticks, size - 3);
+                case 0x26: return size == 4 ? BitConverter.ToInt32(v) : BitConverter.ToInt64(v);
+                case 0x68: return v[0] != 0;
+                case 0x6D: return BitConverter.ToDouble(v);
+                default:
+                    // datetime2: the time in units of 10^-scale seconds, then the days since 0001-01-01.
+                    var time = new byte[8];
+                    Array.Copy(v, time, size - 3);
                     return new DateTime(1, 1, 1).AddDays(v[size - 3] | v[size - 2] << 8 | v[size - 1] << 16)
-                        .AddTicks(BitConverter.ToInt64(ticks) * (long)Math.Pow(10, 7 - t.Scale));
+                        .AddTicks(BitConverter.ToInt64(time) * (long)Math.Pow(10, 7 - t.Size));
             }
-            throw new TdsError(50000, $"type 0x{t.Type:X2} is not read by this stand-in");
         }
     }
 }
