@@ -17,6 +17,8 @@ namespace RxSolutionSyncApp.Tests
             Assert.Equal(new[] { "UpdateProductPackSize", "UpdateProductPackSize @Catalog_Details[1]=" + JsonSerializer.Serialize(row),
                 "UpdateProductPackSize @Healthfacility=" + Config.Default.LEVELOFCARE }, Calls());
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), LastPullDate());
+            // The saved settings, read again as the next start reads them, keep PULL_DATE empty.
+            Assert.Equal("", new Config().PULL_DATE);
         }
 
         [Fact]
