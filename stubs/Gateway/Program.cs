@@ -1,7 +1,8 @@
 // A stand-in for the remote gateway, which can't be had here: an HTTP server on 127.0.0.1 that takes
 // the program's {"required":[{"destination": ..., "token": ...}]} posts. It hands out the products
 // of a catalog file (destination rxpipcatalog) and appends the items of each upload to
-// <output folder>/<destination>.json, one item a line, answering {"data", "returnCode", "returnMessage"}.
+// <output folder>/<destination>.json, one upload's items array a line, answering {"data", "returnCode",
+// "returnMessage"}.
 // Start: dotnet run --project stubs/Gateway -- <token> <catalog file> <output folder> [port, default 5080]
 using System.Net;
 using System.Text;
@@ -74,7 +75,7 @@ namespace GatewayStub
                 {
                     return (null, "400", "The request has no items array");
                 }
-                File.AppendAllLines(Path.Combine(output, destination + ".json"), items.Select(item => item.ToJsonString()));
+                File.AppendAllLines(Path.Combine(output, destination + ".json"), new[] { items.ToJsonString() });
                 return (items.Count.ToString(), "200", items.Count + " " + destination + " items received");
             }
             return (null, "400", "Unknown destination: " + destination);

@@ -249,7 +249,9 @@ namespace SqlServerStub
             try
             {
                 using var command = db.CreateCommand();
-                command.CommandText = sql;
+                // SQL Server's SELECT TOP n is SQLite's LIMIT n.
+                Match top = Regex.Match(sql, @"^\s*SELECT\s+TOP\s+(\d+)\s(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                command.CommandText = top.Success ? "SELECT " + top.Groups[2].Value + " LIMIT " + top.Groups[1].Value : sql;
                 foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
                 using var reader = command.ExecuteReader();
                 do

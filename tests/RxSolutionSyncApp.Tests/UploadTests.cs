@@ -87,7 +87,7 @@ namespace RxSolutionSyncApp.Tests
 
             await Jobs[destination]();
 
-            Assert.Equal(new[] { item }, Sent(destination));
+            Assert.Equal(new[] { "[" + item + "]" }, Sent(destination));
             Assert.Equal(leftOut == null ? new object[0] : new object[] { 0L }, Sql($"SELECT sync_status FROM {table}").Select(r => r[0]));
         }
 
