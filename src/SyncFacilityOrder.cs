@@ -43,18 +43,15 @@ namespace RxSolutionSyncApp.APISyncTasks
                 NewRecordsCheck newrecordcheck = new NewRecordsCheck();
                 new DateConverter();
                 // The page count comes from the number of new orders, with 50 orders per page; for
-                // example, 120 orders gives ceiling(2.4) = 3 pages. The query inside the loop is
-                // not limited to 50 rows, so each pass reads every unsent row.
+                // example, 120 orders gives ceiling(2.4) = 3 pages. The query inside the loop reads
+                // at most 50 unsent rows; once sent they are marked and deleted, so the next pass
+                // reads the next 50.
                 decimal Number_Of_Pages = Math.Ceiling(newrecordcheck.NewFacilityOrderCount() / 50M);
                 int count = 1;
-                // LocalIds is declared outside the loop and never cleared, so IDs from earlier
-                // pages stay in the list and are marked again on later pages.
-                List<String> LocalIds = new List<String>();
                 if (Number_Of_Pages > 0)
                 {
-                    // count is increased only at the end of a pass that does not throw. An
-                    // exception in GetData or in row conversion skips the increment, and the loop
-                    // repeats the same page.
+                    // count is increased at the end of every pass, and in the catch when an
+                    // exception in GetData or in row conversion ends the pass early.
                     while (count <= Number_Of_Pages)
                     {
                         try
@@ -62,19 +59,20 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // The WHERE clause also excludes rows missing a product code, order
                             // reference, order number or quantity. Those rows never upload, even
                             // if NewFacilityOrderCount includes them.
-                            DataTable result = GetData("SELECT [intf_order_id],[intf_facility_code],[timestamp],[order_date],[intf_product_code],[intf_unit_code],[quantity],[supplier_code],[order_number],[whs_order_ref],[sync_status] FROM intf_facility_order WHERE [sync_status] =0 AND whs_order_ref IS NOT NULL AND order_number IS NOT NULL AND quantity IS NOT NULL AND intf_product_code IS NOT NULL");
+                            DataTable result = GetData("SELECT TOP 50 [intf_order_id],[intf_facility_code],[timestamp],[order_date],[intf_product_code],[intf_unit_code],[quantity],[supplier_code],[order_number],[whs_order_ref],[sync_status] FROM intf_facility_order WHERE [sync_status] =0 AND whs_order_ref IS NOT NULL AND order_number IS NOT NULL AND quantity IS NOT NULL AND intf_product_code IS NOT NULL");
 
                             List<String> orderList = new List<String>();
                             List<string> newOrderlist = new List<string>();
+                            // LocalIds holds this pass's IDs only, so a successful pass marks just
+                            // the orders it sent.
+                            List<String> LocalIds = new List<String>();
 
                             for (int i = 0; i < result.Rows.Count; i++)
                             {
                                 LocalIds.Add(Convert.ToString(result.Rows[i]["intf_order_id"]));
 
-                                // Null columns come back as DBNull, not null, so these checks
-                                // never match, and Convert throws on a DBNull date or quantity.
-                                // Order date and quantity are only excluded for quantity by the
-                                // query, so a null order_date or timestamp throws.
+                                // Null columns come back as DBNull. The query excludes a null
+                                // quantity; a null order_date or timestamp is sent as null.
                                 string orderdata = JsonConvert.SerializeObject(new
                                 {
                                     facility_code = FACILITY_CODE,
@@ -82,9 +80,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     product_code = result.Rows[i]["intf_product_code"] == null ? result.Rows[i]["intf_product_code"] : Convert.ToString(result.Rows[i]["intf_product_code"]),
                                     voucher_number = result.Rows[i]["whs_order_ref"] == null ? result.Rows[i]["whs_order_ref"] : Convert.ToString(result.Rows[i]["whs_order_ref"]),
                                     order_number = result.Rows[i]["order_number"] == null ? result.Rows[i]["order_number"] : Convert.ToString(result.Rows[i]["order_number"]),
-                                    order_date = result.Rows[i]["order_date"] == null ? result.Rows[i]["order_date"] : Convert.ToDateTime(result.Rows[i]["order_date"]).ToString("yyyy-MM-dd"),
+                                    order_date = result.Rows[i]["order_date"] is DBNull ? result.Rows[i]["order_date"] : Convert.ToDateTime(result.Rows[i]["order_date"]).ToString("yyyy-MM-dd"),
                                     quantity = result.Rows[i]["quantity"] == null ? result.Rows[i]["quantity"] : Convert.ToInt32(result.Rows[i]["quantity"]),
-                                    timestamp = result.Rows[i]["timestamp"] == null ? result.Rows[i]["timestamp"] : Convert.ToDateTime(result.Rows[i]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss"),
+                                    timestamp = result.Rows[i]["timestamp"] is DBNull ? result.Rows[i]["timestamp"] : Convert.ToDateTime(result.Rows[i]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss"),
 
                                 }, Formatting.Indented);
                                 orderList.Add(orderdata);
@@ -127,7 +125,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     {
                                         SyncStarttime = (DateTime.Now.ToString()) + ": INFO - Facility Order data Uploaded: ";
                                         service.WriteToFile(SyncStarttime);
-                                        service.WriteToFile(SyncStarttime);
                                         // The rows are marked as sent only after the gateway
                                         // returns code 200.
                                         updateFacilityOrderTable(LocalIds);
@@ -157,6 +154,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                         catch (Exception e)
                         {
                             Console.WriteLine(e);
+                            count++;
                         }
                     }
                 }
@@ -200,14 +198,14 @@ namespace RxSolutionSyncApp.APISyncTasks
 
             try
             {
-                SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
 
                 for (int i = 0; i < ProductBatches.Count; i++)
                 {
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_facility_order] SET sync_status = 1 WHERE intf_order_id = @id", con);
                     // Every ID must parse as an Int32; a value that does not parse stops the loop,
-                    // and the error goes only to the console.
+                    // and the error is printed and passed on to the caller.
                     int id = Convert.ToInt32(ProductBatches[i].ToString());
 
                     cmd.Parameters.AddWithValue("@id", id);
@@ -221,6 +219,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
         }
         private ModifyLocalSettings service = new ModifyLocalSettings();

@@ -58,7 +58,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // message.
                 Double rcount = Math.Ceiling(new NewRecordsCheck().NewStockCount() / Convert.ToDouble(50));
                 int i = 1;
-                List<string> ProductBatches = new List<string>();
                 if (rcount > 0)
                 {
                     do
@@ -66,10 +65,13 @@ namespace RxSolutionSyncApp.APISyncTasks
                         try
                         {
                             StoreStock myStock = new StoreStock();
+                            List<string> ProductBatches = new List<string>();
 
                             // Unlike the pharmacy query, this one has no id-not-null filter. Rows
-                            // lacking product, unit, batch, quantity or expiry stay unsent.
-                            string selectsql = "SELECT [intf_stock_id],[intf_facility_code],[timestamp],[intf_product_code],[intf_unit_code],[batch_number],[quantity] ,[expiry_date],[sync_status]" +
+                            // lacking product, unit, batch, quantity or expiry stay unsent. A pass
+                            // takes at most 50 rows; once sent they are marked and deleted, so the
+                            // next pass takes the next 50.
+                            string selectsql = "SELECT TOP 50 [intf_stock_id],[intf_facility_code],[timestamp],[intf_product_code],[intf_unit_code],[batch_number],[quantity] ,[expiry_date],[sync_status]" +
                                     " FROM intf_store_stock " +
                                     " WHERE [sync_status] = 0 AND intf_product_code IS NOT NULL AND intf_unit_code IS NOT NULL " +
                                     "AND batch_number IS NOT NULL AND quantity IS NOT NULL AND expiry_date IS NOT NULL";
@@ -79,7 +81,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                             var itemlist = new List<string>();
                             for (int d = 0; d < data.Rows.Count; d++)
                             {
-                                // Collected ids decide which rows are flagged as sent after the
+                                // This pass's ids decide which rows are flagged as sent after the
                                 // gateway accepts the upload.
                                 ProductBatches.Add(Convert.ToString(data.Rows[d]["intf_stock_id"]));
 
@@ -94,7 +96,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     src_batch_number = (data.Rows[d]["batch_number"] == null ? data.Rows[d]["batch_number"] : Convert.ToString(data.Rows[d]["batch_number"])),
                                     src_expiry_date = (data.Rows[d]["expiry_date"] == null ? data.Rows[d]["expiry_date"] : Convert.ToDateTime(data.Rows[d]["expiry_date"]).ToString("yyyy-MM-dd")),
                                     src_quantity = (data.Rows[d]["quantity"] == null ? data.Rows[d]["quantity"] : Convert.ToInt32(data.Rows[d]["quantity"])),
-                                    src_timestamp = (data.Rows[d]["timestamp"] == null ? data.Rows[d]["timestamp"] : Convert.ToDateTime(data.Rows[d]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss")),
+                                    src_timestamp = (data.Rows[d]["timestamp"] is DBNull ? data.Rows[d]["timestamp"] : Convert.ToDateTime(data.Rows[d]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss")),
                                 },
                                 Newtonsoft.Json.Formatting.Indented);
                                 itemlist.Add(single);
@@ -142,7 +144,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                             string message = DateTime.Now.ToString() + ": INFO - Stock Status data Uploaded: ";
                                             service.WriteToFile(message);
 
-                                            service.WriteToFile(message);
                                             // Rows are flagged as sent first, then the interface
                                             // table is cleared; errors from either step are logged
                                             // with their stack trace.
@@ -241,13 +242,14 @@ namespace RxSolutionSyncApp.APISyncTasks
 
         /// <summary>
         /// Marks each listed id as sent over a single connection. Ids must parse as Int32; if one
-        /// fails, the updates after it are skipped and the error goes to the console only.
+        /// fails, the updates after it are skipped and the error is printed and passed on to the
+        /// caller.
         /// </summary>
         public void updateStockStatusTable(List<string> ProductBatches)
         {
             try
             {
-                SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
                 for (var i = 0; i < ProductBatches.Count; ++i)
                 {
@@ -266,6 +268,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
         }
 

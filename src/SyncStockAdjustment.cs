@@ -58,15 +58,17 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // passes, and 101 give 2.02, so 3 passes. Zero records give the "no data" message.
                 Double rcount = Math.Ceiling(new NewRecordsCheck().NewAdjustmentCount() / Convert.ToDouble(50));
                 int i = 1;
-                List<string> ProductBatches = new List<string>();
                 if (rcount > 0)
                 {
                     do
                     {
                         try
                         {
+                            List<string> ProductBatches = new List<string>();
                             //Getting Stock Adjustment Data
-                            string selectsql = "SELECT [intf_adj_id],[intf_facility_code],[timestamp],[adjustment_type],[adjustment_reason],[adjustment_date],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[expiry_date],[sync_status]" +
+                            // At most 50 rows a pass; once sent they are marked and deleted, so
+                            // the next pass takes the next 50.
+                            string selectsql = "SELECT TOP 50 [intf_adj_id],[intf_facility_code],[timestamp],[adjustment_type],[adjustment_reason],[adjustment_date],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[expiry_date],[sync_status]" +
                                         " FROM intf_stock_adjustment " +
                                         " WHERE [sync_status] = 0 AND timestamp IS NOT NULL AND adjustment_type IS NOT NULL " +
                                         " AND adjustment_reason IS NOT NULL AND adjustment_date IS NOT NULL AND intf_product_code IS NOT NULL AND batch_number IS NOT NULL";
@@ -76,8 +78,8 @@ namespace RxSolutionSyncApp.APISyncTasks
                             var itemlist = new List<string>();
                             for (int d = 0; d < data.Rows.Count; d++)
                             {
-                                // These ids are the rows flagged as sent once the gateway returns
-                                // "200".
+                                // This pass's ids are the rows flagged as sent once the gateway
+                                // returns "200".
                                 ProductBatches.Add(Convert.ToString(data.Rows[d]["intf_adj_id"]));
 
                                 #region Converting to array
@@ -147,7 +149,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                             string message = DateTime.Now.ToString() + ": INFO - Stock Adjustment data Uploaded: ";
                                             service.WriteToFile(message);
 
-                                            service.WriteToFile(message);
                                             // Rows are flagged as sent before the interface table
                                             // is cleared. An exception in either step is logged
                                             // with its stack trace.
@@ -224,13 +225,13 @@ namespace RxSolutionSyncApp.APISyncTasks
 
         /// <summary>
         /// Sets sync_status to 1 for each id over a single connection. A non-Int32 id stops the
-        /// remaining updates, and the error is written to the console only.
+        /// remaining updates, and the error is printed and passed on to the caller.
         /// </summary>
         public void updateStockAdjustmentTable(List<string> ProductBatches)
         {
             try
             {
-                SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
                 for (var i = 0; i < ProductBatches.Count; ++i)
                 {
@@ -249,6 +250,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
         }
 

@@ -58,8 +58,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 int pages = (int)Math.Ceiling(TransfersRecordNo.NewDispensedCount() / 50.0);
                 int page = 1;
 		
-                var allIds = new List<String>();
-
                 // With no pages the task logs and ends before any request, so an empty table sends
                 // nothing.
                 if (pages <= 0)
@@ -73,38 +71,39 @@ namespace RxSolutionSyncApp.APISyncTasks
                     try
                     {
 
-                        // The query has no paging, so each pass reads every row still at
-                        // sync_status 0, not a slice of 50.
-                        DataTable stockDispensed = GetData("SELECT [intf_disp_id],[intf_facility_code],[timestamp],[dispense_date],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[patient_code],[expiry_date],[sync_status] FROM intf_stock_dispensed WHERE [sync_status] = 0");
+                        // Each pass reads at most 50 rows still at sync_status 0; once sent they
+                        // are marked and deleted, so the next pass reads the next 50.
+                        DataTable stockDispensed = GetData("SELECT TOP 50 [intf_disp_id],[intf_facility_code],[timestamp],[dispense_date],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[patient_code],[expiry_date],[sync_status] FROM intf_stock_dispensed WHERE [sync_status] = 0");
 
                         var allIndividualStockDispensedListJsonStrings = new List<String>();
                         var allStockDispensedListJsonStrings = new List<String>();
+                        var allIds = new List<String>();
 
                         for (int g = 0; g < stockDispensed.Rows.Count; g++)
                         {
-                            // Ids collect across passes in one list, so after a later pass it also
-                            // holds ids marked on an earlier pass.
+                            // allIds holds this pass's ids only, so a successful pass marks just
+                            // the rows it sent.
                             allIds.Add(Convert.ToString(stockDispensed.Rows[g]["intf_disp_id"]));
 
-                            // A missing column value comes back as DBNull, not null, so these
-                            // checks pass it on to the converters.
+                            // A missing date or quantity comes back as DBNull and is sent as null;
+                            // a missing text value is converted to an empty string.
                             var jsonobj = new
                             {
                                 FacilityCode = FACILITY_CODE,
                                 Source = SOFTWARE,
                                 ProductCode = (stockDispensed.Rows[g]["intf_product_code"] == null) ? stockDispensed.Rows[g]["intf_product_code"] :
                                     Convert.ToString(stockDispensed.Rows[g]["intf_product_code"]),
-                                DispenseDate = (stockDispensed.Rows[g]["dispense_date"] == null) ? stockDispensed.Rows[g]["dispense_date"] :
+                                DispenseDate = (stockDispensed.Rows[g]["dispense_date"] is DBNull) ? stockDispensed.Rows[g]["dispense_date"] :
                                     Convert.ToDateTime(stockDispensed.Rows[g]["dispense_date"]).ToString("yyyy-MM-dd"),
                                 PatientCode = (stockDispensed.Rows[g]["patient_code"] == null) ? stockDispensed.Rows[g]["patient_code"] :
                                     Convert.ToString(stockDispensed.Rows[g]["patient_code"]),
                                 BatchCode = (stockDispensed.Rows[g]["batch_number"] == null) ? stockDispensed.Rows[g]["batch_number"] :
                                     Convert.ToString(stockDispensed.Rows[g]["batch_number"]),
-                                Quantity = (stockDispensed.Rows[g]["quantity"] == null) ? stockDispensed.Rows[g]["quantity"] :
+                                Quantity = (stockDispensed.Rows[g]["quantity"] is DBNull) ? stockDispensed.Rows[g]["quantity"] :
                                     Convert.ToInt32(stockDispensed.Rows[g]["quantity"]),
-                                Timestamp = (stockDispensed.Rows[g]["timestamp"] == null) ? stockDispensed.Rows[g]["timestamp"] :
+                                Timestamp = (stockDispensed.Rows[g]["timestamp"] is DBNull) ? stockDispensed.Rows[g]["timestamp"] :
                                     Convert.ToDateTime(stockDispensed.Rows[g]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss"),
-                                ExpiryDate = (stockDispensed.Rows[g]["expiry_date"] == null) ? stockDispensed.Rows[g]["expiry_date"] :
+                                ExpiryDate = (stockDispensed.Rows[g]["expiry_date"] is DBNull) ? stockDispensed.Rows[g]["expiry_date"] :
                                     Convert.ToDateTime(stockDispensed.Rows[g]["expiry_date"]).ToString("yyyy-MM-dd"),
 
                             };
@@ -158,7 +157,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 {
                                     string rCode = DateTime.Now.ToString() + ": INFO - Stock Dispensed data Uploaded: ";
                                     service.WriteToFile(rCode);
-                                    service.WriteToFile(rCode);
 
                                     // Rows are marked synced only after the gateway answers 200,
                                     // and then old records are cleared.
@@ -182,13 +180,14 @@ namespace RxSolutionSyncApp.APISyncTasks
                         {
                             service.WriteToFile(ex.Message);
                         }
-                        // The page only advances when no exception escapes this try, so a failure
-                        // in the outer block repeats the same page.
+                        // The page advances on every pass, here or in the catch below, so a
+                        // failing pass is not repeated forever.
                         page++;
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);
+                        page++;
                     }
 
                 } while (page <= pages);
@@ -225,7 +224,7 @@ namespace RxSolutionSyncApp.APISyncTasks
         {
             try
             {
-                SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
+                using SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
                 conn.Open();
                 for (int i = 0; i < ProductBatches.Count; i++)
                 {
@@ -245,6 +244,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
         }
         /// <summary>

@@ -57,8 +57,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 int pages = (int)Math.Ceiling(TransfersRecordNo.NewIssuesCount() / 50.0);
                 int page = 1;
 
-                var allIds = new List<String>();
-
                 // With no pages the task logs and ends before any request, so an empty table sends
                 // nothing.
                 if (pages <= 0)
@@ -72,28 +70,29 @@ namespace RxSolutionSyncApp.APISyncTasks
                     try
                     {
 
-                        // The query has no paging, so each pass reads every row still at
-                        // sync_status 0, not a slice of 50.
-                        DataTable stockIssue = GetData("SELECT [intf_issue_id],[intf_facility_code],[timestamp],[issue_number],[requisition_number],[issue_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM intf_stock_issue WHERE [sync_status] = 0");
+                        // Each pass reads at most 50 rows still at sync_status 0; once sent they
+                        // are marked and deleted, so the next pass reads the next 50.
+                        DataTable stockIssue = GetData("SELECT TOP 50 [intf_issue_id],[intf_facility_code],[timestamp],[issue_number],[requisition_number],[issue_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM intf_stock_issue WHERE [sync_status] = 0");
 
                         var allIndividualStockIssueListJsonStrings = new List<String>();
                         var allStockIssueListJsonStrings = new List<String>();
+                        var allIds = new List<String>();
 
                         for (int g = 0; g < stockIssue.Rows.Count; g++)
                         {
-                            // Ids collect across passes in one list, so after a later pass it also
-                            // holds ids marked on an earlier pass.
+                            // allIds holds this pass's ids only, so a successful pass marks just
+                            // the rows it sent.
                             allIds.Add(Convert.ToString(stockIssue.Rows[g]["intf_issue_id"]));
 
-                            // A missing column value comes back as DBNull, not null, so these
-                            // checks pass it on to the converters.
+                            // A missing date or quantity comes back as DBNull and is sent as null;
+                            // a missing text value is converted to an empty string.
                             var jsonobj = new
                             {
                                 FacilityCode = FACILITY_CODE,
                                 Source = SOFTWARE,
                                 ProductCode = (stockIssue.Rows[g]["intf_product_code"] == null) ? stockIssue.Rows[g]["intf_product_code"] :
                                    Convert.ToString(stockIssue.Rows[g]["intf_product_code"]),
-                                IssueDate = (stockIssue.Rows[g]["issue_date"] == null) ? stockIssue.Rows[g]["issue_date"] :
+                                IssueDate = (stockIssue.Rows[g]["issue_date"] is DBNull) ? stockIssue.Rows[g]["issue_date"] :
                                     Convert.ToDateTime(stockIssue.Rows[g]["issue_date"]).ToString("yyyy-MM-dd"),
                                 IssueNote = (stockIssue.Rows[g]["issue_number"] == null) ? stockIssue.Rows[g]["issue_number"] :
                                     Convert.ToString(stockIssue.Rows[g]["issue_number"]),
@@ -101,11 +100,11 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     Convert.ToString(stockIssue.Rows[g]["batch_number"]),
                                 RequisitionNo = (stockIssue.Rows[g]["requisition_number"] == null) ? stockIssue.Rows[g]["requisition_number"] :
                                     Convert.ToString(stockIssue.Rows[g]["requisition_number"]),
-                                Quantity = (stockIssue.Rows[g]["quantity"] == null) ? stockIssue.Rows[g]["quantity"] :
+                                Quantity = (stockIssue.Rows[g]["quantity"] is DBNull) ? stockIssue.Rows[g]["quantity"] :
                                     Convert.ToInt32(stockIssue.Rows[g]["quantity"]),
-                                ExpiryDate = (stockIssue.Rows[g]["expiry_date"] == null) ? stockIssue.Rows[g]["expiry_date"] :
+                                ExpiryDate = (stockIssue.Rows[g]["expiry_date"] is DBNull) ? stockIssue.Rows[g]["expiry_date"] :
                                     Convert.ToDateTime(stockIssue.Rows[g]["expiry_date"]).ToString("yyyy-MM-dd"),
-                                Timestamp = (stockIssue.Rows[g]["timestamp"] == null) ? stockIssue.Rows[g]["timestamp"] :
+                                Timestamp = (stockIssue.Rows[g]["timestamp"] is DBNull) ? stockIssue.Rows[g]["timestamp"] :
                                     Convert.ToDateTime(stockIssue.Rows[g]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss"),
 
                             };
@@ -157,7 +156,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 {
                                     string rCode = DateTime.Now.ToString() + ": INFO - Stock Issue data Uploaded: ";
                                     service.WriteToFile(rCode);
-                                    service.WriteToFile(rCode);
 
                                     // Rows are marked synced only after the gateway answers 200,
                                     // and then old records are cleared.
@@ -181,13 +179,14 @@ namespace RxSolutionSyncApp.APISyncTasks
                         {
                             service.WriteToFile(ex.Message);
                         }
-                        // The page only advances when no exception escapes this try, so a failure
-                        // in the outer block repeats the same page.
+                        // The page advances on every pass, here or in the catch below, so a
+                        // failing pass is not repeated forever.
                         page++;
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);
+                        page++;
                     }
 
                 } while (page <= pages);
@@ -224,7 +223,7 @@ namespace RxSolutionSyncApp.APISyncTasks
         {
             try
             {
-                SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
+                using SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
                 conn.Open();
                 for (int i = 0; i < ProductBatches.Count; i++)
                 {
@@ -244,6 +243,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
         }
         /// <summary>

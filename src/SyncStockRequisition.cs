@@ -58,8 +58,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 int pages = (int)Math.Ceiling(TransfersRecordNo.NewRequisitionCount() / 50.0);
                 int page = 1;
 
-                var allIds = new List<String>();
-
                 // With no pages the task logs and ends before any request, so an empty table sends
                 // nothing.
                 if (pages <= 0)
@@ -74,38 +72,39 @@ namespace RxSolutionSyncApp.APISyncTasks
                     {
 
                         //intf_req_id,intf_facility_code,timestamp,requisition_number,requisition_date,intf_product_code,intf_unit_code,quantity,sync_status,requisition_item_id
-                        DataTable stockRequisition = GetData("SELECT [intf_req_id],[intf_facility_code],[timestamp],[requisition_number],[requisition_date],[intf_product_code],[intf_unit_code],"+
+                        DataTable stockRequisition = GetData("SELECT TOP 50 [intf_req_id],[intf_facility_code],[timestamp],[requisition_number],[requisition_date],[intf_product_code],[intf_unit_code],"+
                             "[quantity],[sync_status],[requisition_item_id] FROM intf_stock_requisition WHERE [sync_status] = 0");
 
                         var allIndividualStockRequisitionListJsonStrings = new List<String>();
                         var allStockRequisitionListJsonStrings = new List<String>();
+                        var allIds = new List<String>();
 
-                        // The query has no paging, so each pass reads every row still at
-                        // sync_status 0, not a slice of 50.
+                        // Each pass reads at most 50 rows still at sync_status 0; once sent they
+                        // are marked and deleted, so the next pass reads the next 50.
                         for (int g = 0; g < stockRequisition.Rows.Count; g++)
                         {
-                            // Ids collect across passes in one list, so after a later pass it also
-                            // holds ids marked on an earlier pass.
+                            // allIds holds this pass's ids only, so a successful pass marks just
+                            // the rows it sent.
                             allIds.Add(Convert.ToString(stockRequisition.Rows[g]["intf_req_id"]));
 
-                            // A missing column value comes back as DBNull, not null, so these
-                            // checks pass it on to the converters; RequisitionItemId is always
-                            // sent empty.
+                            // A missing date or quantity comes back as DBNull and is sent as null;
+                            // a missing text value is converted to an empty string.
+                            // RequisitionItemId is always sent empty.
                             var jsonobj = new
                             {
                                 FacilityCode = FACILITY_CODE,
                                 Source = SOFTWARE,
                                 ProductCode = (stockRequisition.Rows[g]["intf_product_code"] == null) ? stockRequisition.Rows[g]["intf_product_code"] :
                                     Convert.ToString(stockRequisition.Rows[g]["intf_product_code"]),
-                                RequisitionDate = (stockRequisition.Rows[g]["requisition_date"] == null) ? stockRequisition.Rows[g]["requisition_date"] :
+                                RequisitionDate = (stockRequisition.Rows[g]["requisition_date"] is DBNull) ? stockRequisition.Rows[g]["requisition_date"] :
                                     Convert.ToDateTime(stockRequisition.Rows[g]["requisition_date"]).ToString("yyyy-MM-dd"),
                                 
                                 RequisitionNumber = (stockRequisition.Rows[g]["requisition_number"] == null) ? stockRequisition.Rows[g]["requisition_number"] :
                                     Convert.ToString(stockRequisition.Rows[g]["requisition_number"]),
                                 RequisitionItemId = "",
-                                Quantity = (stockRequisition.Rows[g]["quantity"] == null) ? stockRequisition.Rows[g]["quantity"] :
+                                Quantity = (stockRequisition.Rows[g]["quantity"] is DBNull) ? stockRequisition.Rows[g]["quantity"] :
                                     Convert.ToInt32(stockRequisition.Rows[g]["quantity"]),
-                                Timestamp = (stockRequisition.Rows[g]["timestamp"] == null) ? stockRequisition.Rows[g]["timestamp"] :
+                                Timestamp = (stockRequisition.Rows[g]["timestamp"] is DBNull) ? stockRequisition.Rows[g]["timestamp"] :
                                     Convert.ToDateTime(stockRequisition.Rows[g]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss"),
 
                             };
@@ -157,7 +156,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 {
                                     string rCode = DateTime.Now.ToString() + ": INFO - Stock Requisition data Uploaded: ";
                                     service.WriteToFile(rCode);
-                                    service.WriteToFile(rCode);
 
                                     // Rows are marked synced only after the gateway answers 200,
                                     // and then old records are cleared.
@@ -181,13 +179,14 @@ namespace RxSolutionSyncApp.APISyncTasks
                         {
                             service.WriteToFile(ex.Message);
                         }
-                        // The page only advances when no exception escapes this try, so a failure
-                        // in the outer block repeats the same page.
+                        // The page advances on every pass, here or in the catch below, so a
+                        // failing pass is not repeated forever.
                         page++;
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);
+                        page++;
                     }
 
                 } while (page <= pages);
@@ -224,7 +223,7 @@ namespace RxSolutionSyncApp.APISyncTasks
         {
             try
             {
-                SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
+                using SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
                 conn.Open();
                 for (int i = 0; i < ProductBatches.Count; i++)
                 {
@@ -244,6 +243,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
         }
         /// <summary>
