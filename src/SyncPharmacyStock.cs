@@ -57,16 +57,17 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // and only the "no data" message.
                 Double rcount = Math.Ceiling(new NewRecordsCheck().NewPharmacyStockCount() / Convert.ToDouble(50));
                 int i = 1;
-                List<string> ProductBatches = new List<string>();
                 if (rcount > 0)
                 {
                     do
                     {
                         try
                         {
+                            List<string> ProductBatches = new List<string>();
                             // Rows missing any field the gateway needs are left out, so they stay
-                            // unsent with sync_status 0.
-                            string selectsql = "SELECT [intf_pharm_stock_id],[intf_facility_code],[timestamp],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[expiry_date],[sync_status]" +
+                            // unsent with sync_status 0. A pass takes at most 50 rows; once sent
+                            // they are marked and deleted, so the next pass takes the next 50.
+                            string selectsql = "SELECT TOP 50 [intf_pharm_stock_id],[intf_facility_code],[timestamp],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[expiry_date],[sync_status]" +
                                         " FROM intf_pharmacy_stock " +
                                         " WHERE [sync_status] =0 AND intf_pharm_stock_id IS NOT NULL AND intf_product_code IS NOT NULL AND intf_unit_code IS NOT NULL " +
                                         " AND batch_number IS NOT NULL AND quantity IS NOT NULL AND expiry_date IS NOT NULL";
@@ -76,8 +77,8 @@ namespace RxSolutionSyncApp.APISyncTasks
                             var itemlist = new List<string>();
                             for (int d = 0; d < data.Rows.Count; d++)
                             {
-                                // The ids are collected here because these are the rows later
-                                // marked as sent once the gateway accepts the upload.
+                                // This pass's ids are collected here because these are the rows
+                                // later marked as sent once the gateway accepts the upload.
                                 ProductBatches.Add(Convert.ToString(data.Rows[d]["intf_pharm_stock_id"]));
 
                                 // Each row becomes one JSON object. Dates are sent as yyyy-MM-dd,
@@ -91,7 +92,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     src_batch_number = (data.Rows[d]["batch_number"] == null ? data.Rows[d]["batch_number"] : Convert.ToString(data.Rows[d]["batch_number"])),
                                     src_expiry_date = (data.Rows[d]["expiry_date"] == null ? data.Rows[d]["expiry_date"] : Convert.ToDateTime(data.Rows[d]["expiry_date"]).ToString("yyyy-MM-dd")),
                                     src_quantity = (data.Rows[d]["quantity"] == null ? data.Rows[d]["quantity"] : Convert.ToInt32(data.Rows[d]["quantity"])),
-                                    src_timestamp = (data.Rows[d]["timestamp"] == null ? data.Rows[d]["timestamp"] : Convert.ToDateTime(data.Rows[d]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss")),
+                                    src_timestamp = (data.Rows[d]["timestamp"] is DBNull ? data.Rows[d]["timestamp"] : Convert.ToDateTime(data.Rows[d]["timestamp"]).ToString("yyyy-MM-ddTHH:mm:ss")),
                                 },
                                 Newtonsoft.Json.Formatting.Indented);
                                 itemlist.Add(single);
@@ -138,8 +139,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                         {
                                             //update sync status
                                             string message = DateTime.Now.ToString() + ": INFO - Pharmacy Stock data Uploaded: ";
-                                            service.WriteToFile(message);
-
                                             service.WriteToFile(message);
 
                                             // The rows are marked as sent before the interface
@@ -216,14 +215,14 @@ namespace RxSolutionSyncApp.APISyncTasks
         }
         /// <summary>
         /// Marks each listed id as sent, using one open connection for the whole list. Each id must
-        /// parse as an Int32; a bad id stops the remaining updates, and the error goes to the
-        /// console only.
+        /// parse as an Int32; a bad id stops the remaining updates, and the error is printed and
+        /// passed on to the caller.
         /// </summary>
         public void updatePharmacyStockTable(List<string> ProductBatches)
         {
             try
             {
-                SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
                 for (var i = 0; i < ProductBatches.Count; ++i)
                 {
@@ -242,6 +241,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
         }
         /// <summary>

@@ -46,7 +46,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // returns gives 3 passes, 50 gives 1, 0 gives 0 and exits below.
                 var Requiredcount = (int)Math.Ceiling((decimal)new NewRecordsCheck().NewReturnCount() / 50);
                 var iRet = 1;
-                List<String> returnids = new List<string>();
                 if (Requiredcount <= 0)
                 {
                     service.WriteToFile("INFO: No Stock Return Data to Synchronize !!!");
@@ -56,18 +55,18 @@ namespace RxSolutionSyncApp.APISyncTasks
                 {
                     try
                     {
-                        // The query has no row limit, so every pass of the outer loop reads and
-                        // posts all rows still at sync_status 0, not a batch of 50; a later pass
-                        // only sends rows that an earlier pass left unmarked.
-                        DataTable returndataTable = GetData("SELECT [intf_return_id],[intf_facility_code],[timestamp],[return_number],[return_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM [intf_stock_return] WHERE [sync_status] = 0");
+                        // Each pass reads and posts at most 50 rows still at sync_status 0; the
+                        // rows of a pass that succeeds are marked and deleted, so the next pass
+                        // reads the next 50.
+                        DataTable returndataTable = GetData("SELECT TOP 50 [intf_return_id],[intf_facility_code],[timestamp],[return_number],[return_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM [intf_stock_return] WHERE [sync_status] = 0");
                         List<string> rows = new List<string>();
                         List<string> totalrows = new List<string>();
+                        List<String> returnids = new List<string>();
 
                         for (int x = 0; x < returndataTable.Rows.Count; x++)
                         {
-                            // Ids accumulate across passes because returnids is declared outside
-                            // the loop, so a successful pass marks every id collected so far,
-                            // including ids from earlier failed passes.
+                            // returnids holds this pass's ids only, so a successful pass marks
+                            // just the rows it sent.
                             returnids.Add(Convert.ToString(returndataTable.Rows[x]["intf_return_id"]));
                             var row = JsonConvert.SerializeObject(new
                             {
@@ -128,11 +127,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 {
                                     var logmessage = DateTime.Now.ToString() + ": INFO - Stock Return data Uploaded: "; 
                                     service.WriteToFile(logmessage);
-                                    // The same upload message is written to the log twice.
-                                    service.WriteToFile(logmessage);
                                     // Rows are marked synchronized before cleanup so the delete
-                                    // step can act on them; if marking fails it is caught inside
-                                    // the method, and cleanup still runs.
+                                    // step can act on them; if marking fails the error reaches the
+                                    // catch below, and cleanup is skipped.
                                     this.updateStockReturnTable(returnids);
 
                                     new NewRecordsCheck().deleteRecord("[intf_stock_return]");
@@ -194,13 +191,13 @@ namespace RxSolutionSyncApp.APISyncTasks
         }
         /// <summary>
         /// Takes the return ids as strings and parses each as an int; a non-numeric id throws and
-        /// stops the remaining updates, and the error goes only to the console.
+        /// stops the remaining updates, and the error is printed and passed on to the caller.
         /// </summary>
         public void updateStockReturnTable(List<String> ProductBatches)
         {
             try
             {
-                SqlConnection conn = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection conn = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 conn.Open();
 
                 // One UPDATE per id on a single open connection, without a transaction, so a
@@ -219,6 +216,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
         }
         ModifyLocalSettings service = new ModifyLocalSettings();

@@ -65,13 +65,10 @@ namespace RxSolutionSyncApp.APISyncTasks
                         // runs.
                         int limit = (int)Math.Ceiling((double)Records / 50);
                          int page = 1;
-                        // The list is created once, outside the loop, so ids gathered in earlier
-                        // passes are kept and sent again to the update on later passes.
-                        List<string> Ids = new List<string>();
                         if (limit > 0)
                         {
-                            // Each pass selects every matching row with no paging. The page
-                            // counter only sets how many times the select-and-post cycle repeats.
+                            // Each pass selects at most 50 matching rows; once sent they are
+                            // marked and deleted, so the next pass selects the next 50.
                             while (page <= limit)
                             {
                                 // An exception in one pass is printed to the console and the loop
@@ -80,18 +77,21 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 {
                                     //check for data to sync, add necessary tasks, send data to API
                                     /* 1. Pick data that has not been synced */
-                                    DataTable importedData = GetData("SELECT [intf_grn_id],[intf_facility_code],[timestamp],[receipt_date],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[supplier_code],[receipt_number],[order_number],[expiry_date],[whs_grn_ref],[sync_status] " +
+                                    DataTable importedData = GetData("SELECT TOP 50 [intf_grn_id],[intf_facility_code],[timestamp],[receipt_date],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[supplier_code],[receipt_number],[order_number],[expiry_date],[whs_grn_ref],[sync_status] " +
                                                "FROM intf_goods_received WHERE [sync_status] = 0 AND receipt_date IS NOT NULL AND supplier_code IS NOT NULL AND order_number IS NOT NULL");
 
 
                                     List<string> serializedItemList = new List<string>();
+                                    // This pass's ids only, so a successful pass marks just the
+                                    // rows it sent.
+                                    List<string> Ids = new List<string>();
 
                                     /* 2. Convert DataTable rows to List */
                                     for (int i = 0; i < importedData.Rows.Count; i++)
                                     {
                                         // The id is recorded before the row is serialized. If
-                                        // serializing throws, the id is still in the list that the
-                                        // update marks as synced.
+                                        // serializing throws, the pass ends and its list is
+                                        // dropped, so nothing of it is marked as synced.
                                         Ids.Add(Convert.ToString(importedData.Rows[i]["intf_grn_id"]));
                                         // Each row is serialized on its own and joined by hand
                                         // further down. Null columns pass through as DBNull. Dates
@@ -176,16 +176,14 @@ namespace RxSolutionSyncApp.APISyncTasks
                                             {
                                                 try
                                                 {
-                                                    // The success line is written twice.
                                                     string success = DateTime.Now.ToString() + ": INFO - Goods Received data Uploaded: ";
-                                                    service.WriteToFile(success);
                                                     service.WriteToFile(success);
                                                     //Updates Intf Goods Received Table
                                                     updateGoodsReceivedTable(Ids);
                                                     //delete synced records
                                                     NewRecordsCheck ntf_tbl_records = new NewRecordsCheck();
-                                                    // Runs after the status update. The update swallows
-                                                    // its own errors, so this runs even if marking
+                                                    // Runs after the status update. The update passes
+                                                    // its errors on, so this is skipped if marking
                                                     // failed.
                                                     ntf_tbl_records.deleteRecord("[intf_goods_received]");
                                                 }
@@ -264,7 +262,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             try
             {
                 /* Set Updared Record Status. */
-                SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
                 int limit = ProductBatches.Count;
 
@@ -275,8 +273,8 @@ namespace RxSolutionSyncApp.APISyncTasks
                     goods_received_tbl.Parameters.AddWithValue("@id", rowId);
                     goods_received_tbl.ExecuteNonQuery();
                 }
-                // Close is skipped when an update throws, and the connection is then left to the
-                // pool finalizer.
+                // When an update throws, Close is skipped and the using declaration disposes the
+                // connection.
                 con.Close();
                 string msg = "Goods Received Sync Status updated successfully";
                 service.WriteToFile(msg);
@@ -284,9 +282,10 @@ namespace RxSolutionSyncApp.APISyncTasks
             }
             catch (Exception e)
             {
-                // Errors go only to the console, not to the log file, so the caller cannot tell
-                // the update failed.
+                // Errors are printed and passed on, so the caller logs them and skips the
+                // delete.
                 Console.WriteLine(e);
+                throw;
             }
         }
     }

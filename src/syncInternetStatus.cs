@@ -59,9 +59,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                         // give none.
                         int limit = (int)Math.Ceiling((double)Records / 50);
                         int page = 1;
-                        // Shared across passes, so ids from earlier passes are collected again and
-                        // updated again.
-                        List<string> Ids = new List<string>();
                         if (limit > 0)
                         {
                             while (page <= limit)
@@ -72,18 +69,22 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 {
                                     //check for data to sync, add necessary tasks, send data to API
                                     /* 1. Pick data that has not been synced */
-                                    DataTable importedData = GetData("SELECT [intf_conn_id],[timestamp],[status_date],[status],[add_date] " +
+                                    DataTable importedData = GetData("SELECT TOP 50 [intf_conn_id],[timestamp],[status_date],[status],[add_date] " +
                                                "FROM [intf_conn_status] WHERE [sync_status] =0");
 
 
                                     List<string> serializedItemList = new List<string>();
+                                    // This pass's ids only, so a successful pass marks just the
+                                    // rows it sent; a pass reads at most 50 rows, and once sent
+                                    // they are marked and deleted.
+                                    List<string> Ids = new List<string>();
 
                                     /* 2. Convert DataTable rows to List */
                                     for (int i = 0; i < importedData.Rows.Count; i++)
                                     {
-                                        // The id is added before serialization, so a row that
-                                        // fails to serialize is still marked synced if a later
-                                        // post succeeds.
+                                        // The id is added before serialization; a row that fails
+                                        // to serialize ends the pass, and its list is dropped
+                                        // unmarked.
                                         Ids.Add(Convert.ToString(importedData.Rows[i]["intf_conn_id"]));
                                         // This timestamp uses a space separator ("2021-03-05
                                         // 09:07:00"), not the "T" format used by the other two
@@ -152,13 +153,12 @@ namespace RxSolutionSyncApp.APISyncTasks
                                                 {
                                                     string success = DateTime.Now.ToString() + ": INFO - Internet Status data Uploaded: ";
                                                     service.WriteToFile(success);
-                                                    service.WriteToFile(success);
                                                     //Updates Intf Internet Status Table
                                                     updateInternetStatusTable(Ids);
                                                     //delete synced records
                                                     NewRecordsCheck ntf_tbl_records = new NewRecordsCheck();
-                                                    // Runs even if updateInternetStatusTable failed,
-                                                    // because that method swallows its own errors.
+                                                    // Skipped if updateInternetStatusTable failed,
+                                                    // because that method passes its errors on.
                                                     ntf_tbl_records.deleteRecord("[intf_conn_status]");
                                                 }
                                                 catch (Exception exception)
@@ -233,7 +233,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             try
             {
                 /* Set Updared Record Status. */
-                SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
                 int limit = ProductBatches.Count;
 
@@ -244,7 +244,8 @@ namespace RxSolutionSyncApp.APISyncTasks
                     internet_status_tbl.Parameters.AddWithValue("@id", rowId);
                     internet_status_tbl.ExecuteNonQuery();
                 }
-                // Not reached if an update throws, so the connection is then not closed here.
+                // Not reached if an update throws; the using declaration then disposes the
+                // connection.
                 con.Close();
                 string msg = "Internet status Sync Status updated successfully";
                 service.WriteToFile(msg);
@@ -253,6 +254,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
         }
     }

@@ -52,12 +52,10 @@ namespace RxSolutionSyncApp.APISyncTasks
                         NewRecordsCheck newRecords = new NewRecordsCheck();
                         int Records = newRecords.NewPatientVisitCount();
                         // Pass count is ceil(Records / 50): 101 visits give 3 passes. The query
-                        // itself is not paged.
+                        // reads at most 50 rows a pass; once sent they are marked and deleted, so
+                        // the next pass reads the next 50.
                         int limit = (int)Math.Ceiling((double)Records / 50);
                         int page = 1;
-                        // Ids build up across passes, so later updates repeat ids from earlier
-                        // ones.
-                        List<string> Ids = new List<string>();
                         if (limit > 0)
                         {
                             while (page <= limit)
@@ -66,11 +64,14 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 {
                                     //check for data to sync, add necessary tasks, send data to API
                                     /* 1. Pick data that has not been synced */
-                                    DataTable importedData = GetData("SELECT [intf_visit_id],[intf_facility_code],[timestamp],[intf_patient_code],[sex],[age],[visit_date],[intf_product_code],[intf_unit_code],[batch_number],[product_quantity],[intf_regimen_code],[patient_category],[sync_status] " +
+                                    DataTable importedData = GetData("SELECT TOP 50 [intf_visit_id],[intf_facility_code],[timestamp],[intf_patient_code],[sex],[age],[visit_date],[intf_product_code],[intf_unit_code],[batch_number],[product_quantity],[intf_regimen_code],[patient_category],[sync_status] " +
                                                "FROM intf_patient_visit WHERE [sync_status] = 0 AND intf_visit_id IS NOT NULL AND intf_regimen_code IS NOT NULL AND intf_patient_code IS NOT NULL AND intf_facility_code IS NOT NULL AND batch_number IS NOT NULL AND visit_date IS NOT NULL AND sex IS NOT NULL AND age IS NOT NULL");
 
 
                                     List<string> serializedItemList = new List<string>();
+                                    // This pass's ids only, so a successful pass marks just the
+                                    // rows it sent.
+                                    List<string> Ids = new List<string>();
 
                                     /* 2. Convert DataTable rows to List */
                                     for (int i = 0; i < importedData.Rows.Count; i++)
@@ -152,13 +153,12 @@ namespace RxSolutionSyncApp.APISyncTasks
                                                 {
                                                     string success = DateTime.Now.ToString() + ": INFO - Patient Visit data Uploaded: ";
                                                     service.WriteToFile(success);
-                                                    service.WriteToFile(success);
                                                     //Updates Intf Patient Visit Table
                                                     updatePatientVisitTable(Ids);
                                                     //delete synced records
                                                     NewRecordsCheck ntf_tbl_records = new NewRecordsCheck();
-                                                    // Called whether or not the status update succeeded,
-                                                    // since that update catches its own errors.
+                                                    // Skipped if the status update failed, since that
+                                                    // update passes its errors on.
                                                     ntf_tbl_records.deleteRecord("[intf_patient_visit]");
                                                 }
                                                 catch (Exception exception)
@@ -233,7 +233,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             try
             {
                 /* Set Updared Record Status. */
-                SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
+                using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
                 int limit = ProductBatches.Count;
 
@@ -244,8 +244,8 @@ namespace RxSolutionSyncApp.APISyncTasks
                     patient_visit_tbl.Parameters.AddWithValue("@id", rowId);
                     patient_visit_tbl.ExecuteNonQuery();
                 }
-                // Skipped if any update throws, which leaves the connection open until it is
-                // collected.
+                // Skipped if any update throws; the using declaration then disposes the
+                // connection.
                 con.Close();
                 string msg = "Patient Visit Sync Status updated successfully";
                 service.WriteToFile(msg);
@@ -254,6 +254,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
         }
     }

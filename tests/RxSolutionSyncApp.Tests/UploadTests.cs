@@ -1,3 +1,4 @@
+using System.Text.Json;
 using RxSolutionSyncApp.APISyncTasks;
 using Xunit;
 
@@ -89,6 +90,70 @@ namespace RxSolutionSyncApp.Tests
 
             Assert.Equal(new[] { "[" + item + "]" }, Sent(destination));
             Assert.Equal(leftOut == null ? new object[0] : new object[] { 0L }, Sql($"SELECT sync_status FROM {table}").Select(r => r[0]));
+        }
+
+        public static IEnumerable<object[]> Pending => Uploads.Select(upload => upload.Take(3).ToArray());
+
+        [Theory]
+        [MemberData(nameof(Pending))]
+        public async Task MoreThanFiftyPendingRowsGoUpFiftyAnUpload(string destination, string table, string pending)
+        {
+            CreateInterfaceTables();
+            for (int row = 0; row < 51; row++) Sql($"INSERT INTO {table} {pending}");
+
+            await Jobs[destination]();
+
+            Assert.Equal(new[] { 50, 1 }, Sent(destination).Select(upload => JsonDocument.Parse(upload).RootElement.GetArrayLength()));
+            Assert.Empty(Sql($"SELECT * FROM {table}"));
+        }
+
+        /// <summary>
+        /// For each upload whose query lets a row without its timestamp, date or quantity through: such
+        /// a row and the item that the gateway should get, with nulls where the values are missing.
+        /// </summary>
+        public static readonly TheoryData<string, string, string, string> RowsWithNulls = new()
+        {
+            { "stockonhand", "intf_store_stock", "(intf_product_code, intf_unit_code, batch_number, quantity, expiry_date) VALUES ('P1', 'U1', 'B1', 5, '2027-01-31')",
+                """{"src_facility_code":"FAC001","src_system_code":"RxSolution","src_product_code":"P1","src_batch_number":"B1","src_expiry_date":"2027-01-31","src_quantity":5,"src_timestamp":null}""" },
+            { "pharmacystock", "intf_pharmacy_stock", "(intf_product_code, intf_unit_code, batch_number, quantity, expiry_date) VALUES ('P1', 'U1', 'B1', 7, '2027-01-31')",
+                """{"src_facility_code":"FAC001","src_system_code":"RxSolution","src_product_code":"P1","src_batch_number":"B1","src_expiry_date":"2027-01-31","src_quantity":7,"src_timestamp":null}""" },
+            { "stockdispensed", "intf_stock_dispensed", "(intf_product_code, batch_number, patient_code) VALUES ('P1', 'B1', 'PAT1')",
+                """{"FacilityCode":"FAC001","Source":"RxSolution","ProductCode":"P1","DispenseDate":null,"PatientCode":"PAT1","BatchCode":"B1","Quantity":null,"Timestamp":null,"ExpiryDate":null}""" },
+            { "stockissue", "intf_stock_issue", "(issue_number, requisition_number, intf_product_code, batch_number) VALUES ('ISS1', 'REQ1', 'P1', 'B1')",
+                """{"FacilityCode":"FAC001","Source":"RxSolution","ProductCode":"P1","IssueDate":null,"IssueNote":"ISS1","BatchCode":"B1","RequisitionNo":"REQ1","Quantity":null,"ExpiryDate":null,"Timestamp":null}""" },
+            { "stockrequisition", "intf_stock_requisition", "(requisition_number, intf_product_code) VALUES ('REQ1', 'P1')",
+                """{"FacilityCode":"FAC001","Source":"RxSolution","ProductCode":"P1","RequisitionDate":null,"RequisitionNumber":"REQ1","RequisitionItemId":"","Quantity":null,"Timestamp":null}""" },
+            { "purchaseorder", "intf_facility_order", "(intf_product_code, quantity, order_number, whs_order_ref) VALUES ('P1', 50, 'ORD1', 'WHS1')",
+                """{"facility_code":"FAC001","rx_user":"RxSolution","product_code":"P1","voucher_number":"WHS1","order_number":"ORD1","order_date":null,"quantity":50,"timestamp":null}""" },
+        };
+
+        [Theory]
+        [MemberData(nameof(RowsWithNulls))]
+        public async Task ARowWithoutItsDatesOrQuantityGoesUpWithNulls(string destination, string table, string pending, string item)
+        {
+            CreateInterfaceTables();
+            Sql($"INSERT INTO {table} {pending}");
+
+            // The time limit fails a job that repeats a failing pass without end.
+            await Jobs[destination]().WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Equal(new[] { "[" + item + "]" }, Sent(destination));
+            Assert.Empty(Sql($"SELECT * FROM {table}"));
+        }
+
+        [Fact]
+        public async Task AFailedStatusUpdateIsLoggedAndNothingIsCleared()
+        {
+            CreateInterfaceTables();
+            Sql("INSERT INTO intf_pharmacy_stock " + Uploads.First(upload => upload[0].Equals("pharmacystock"))[2]);
+            Sql("CREATE TRIGGER refuse_updates BEFORE UPDATE ON intf_pharmacy_stock BEGIN SELECT RAISE(ABORT, 'the table is locked'); END");
+
+            await Jobs["pharmacystock"]();
+
+            Assert.Single(Sent("pharmacystock"));
+            Assert.Contains(": ERROR - ", Log());
+            Assert.DoesNotContain("Sync Status updated successfully", Log());
+            Assert.Equal(new object[] { 0L }, Sql("SELECT sync_status FROM intf_pharmacy_stock").Select(r => r[0]));
         }
 
         [Fact]
