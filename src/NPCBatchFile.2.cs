@@ -229,9 +229,8 @@ BEGIN
 	--MERGE [TEST].[dbo].[TEST] AS TARGET USING CTE AS SOURCE
 	--ON TARGET.[GenericCode_str] = SOURCE.[GenericCode_str]
 	MERGE [dbo].[tblProductPackSize] AS TARGET USING CTE AS SOURCE
-		ON TARGET.ProductReportCode = CASE WHEN SOURCE.itemClass='D' THEN SOURCE.Code ELSE 'LAB'+SOURCE.Code END
-		AND TARGET.ProductReportCode = SOURCE.Code
-	WHEN MATCHED AND TARGET.ProductReportCode = CASE WHEN SOURCE.itemClass='D' THEN SOURCE.Code ELSE 'LAB'+SOURCE.Code END
+		ON TARGET.ProductReportCode = CASE WHEN SOURCE.itemClass='D' THEN SOURCE.Code WHEN LEFT(SOURCE.Code,3) = 'LAB' THEN SOURCE.Code ELSE 'LAB'+SOURCE.Code END
+	WHEN MATCHED AND TARGET.ProductReportCode = CASE WHEN SOURCE.itemClass='D' THEN SOURCE.Code WHEN LEFT(SOURCE.Code,3) = 'LAB' THEN SOURCE.Code ELSE 'LAB'+SOURCE.Code END
 	THEN
 
 		UPDATE
@@ -442,6 +441,7 @@ BEGIN
 		   
 		 --code to run if an error occurs
 		--is generated in try
+		THROW;
 	END CATCH
 END";
 
@@ -785,7 +785,7 @@ END
 
 SET ANSI_PADDING OFF
 
-IF NOT EXISTS(SELECT object_definition(default_object_id) AS definition FROM sys.columns WHERE name ='sync_status' AND object_id = object_id('dbo.intf_facility_order'))
+IF NOT EXISTS(SELECT object_definition(default_object_id) AS definition FROM sys.columns WHERE name ='sync_status' AND object_id = object_id('dbo.intf_facility_order') AND default_object_id <> 0)
 	BEGIN
 		ALTER TABLE [dbo].[intf_facility_order] ADD  DEFAULT ((0)) FOR [sync_status]
 	END
@@ -862,24 +862,25 @@ END";
         /// <summary>
         /// Runs the stock balance procedure over the current calendar month. DATEADD(mm,
         /// DATEDIFF(mm, 0, GETDATE()), 0) gives midnight on the first day of the month and EOMONTH
-        /// gives its last day, so a run on any day of a month covers that whole month.
+        /// gives its last day, so a run on any day of a month covers that whole month. EXEC takes
+        /// no expressions as parameters, so the two dates go through variables.
         /// </summary>
         public static string amcexecutor = @"
+DECLARE @DateFrom date = DATEADD(mm, DATEDIFF(mm, 0, GETDATE()) , 0), @DateTo date = EOMONTH(Getdate())
 EXEC	[dbo].[GetStockBalancesBetweenTwoDates]
-		@DateFrom = DATEADD(mm, DATEDIFF(mm, 0, GETDATE()) , 0),
-		@DateTo = EOMONTH(Getdate()),
+		@DateFrom = @DateFrom,
+		@DateTo = @DateTo,
 		@EDL = 0
-GO
 ";
 
         /// <summary>
         /// Copies the average monthly consumption for the current month into tblAMC2PIP. Only
         /// TOSnapShot rows with AvMC above 0 and a non-empty ProductReportCode are taken; they are
-        /// joined to tblProductPackSize on ID = ProductCode_ID. A target row matches only for the
-        /// same product code, month and year, with a different AMC and an older Source_id. When it
-        /// matches, its AMC, date, stock-out days and Source_id are overwritten and Sync_Status is
-        /// set back to 0 so the row is sent again. Stock_Out_Days uses ISNULL, so a missing
-        /// OneMthSOs is stored as 0.
+        /// joined to tblProductPackSize on ID = ProductCode_ID. A target row matches for the same
+        /// product code, month and year, so a month keeps one row a product. When it matches with a
+        /// different AMC and an older Source_id, its AMC, date, stock-out days and Source_id are
+        /// overwritten and Sync_Status is set back to 0 so the row is sent again. Stock_Out_Days
+        /// uses ISNULL, so a missing OneMthSOs is stored as 0.
         /// </summary>
         public static string loadamcdata = @"WITH CTE AS
 (
@@ -897,13 +898,13 @@ AND AvMC > 0 AND ProductReportCode IS NOT NULL AND ProductReportCode <> ''
 
 MERGE [dbo].[tblAMC2PIP] AS TARGET USING CTE AS SOURCE ON
 	TARGET.ProductCode = SOURCE.Product_code AND
-	TARGET.AMC != SOURCE.New_AMC AND
 	TARGET.AMC_Month = SOURCE.amc_month AND
 	TARGET.AMC_Year = SOURCE.amc_year AND
 	TARGET.AMC_month = SOURCE.amc_month 
-	AND TARGET.Source_id < SOURCE.ID
 
-	WHEN MATCHED 
+	WHEN MATCHED AND
+	TARGET.AMC != SOURCE.New_AMC
+	AND TARGET.Source_id < SOURCE.ID
 		THEN
 			UPDATE
 				SET 
@@ -1223,7 +1224,7 @@ AS
 									quantity,patient_code,expiry_date,sync_status)  	 
 								VALUES (
 									@facility_code,@timestamp,@dispense_date,@MDM_Code, @unit_code, @batch_number,@product_qty,
-									@patient_code,@expiry_date,@sync_status )
+									@patientcode,@expiry_date,@sync_status )
 							END
 					END
 		END TRY       
@@ -1262,7 +1263,7 @@ ELSE
 									quantity,patient_code,expiry_date,sync_status)  	 
 								VALUES (
 										@facility_code,@timestamp,@dispense_date,@MDM_Code, @unit_code, @batch_number,@product_qty,
-										@patient_code,@expiry_date,@sync_status )
+										@patientcode,@expiry_date,@sync_status )
 							END
 					END
 	END TRY 
@@ -1598,7 +1599,7 @@ AS
 	DECLARE @Supplier_ID VARCHAR(50)
 	DECLARE @S_Code VARCHAR(100)
 	DECLARE @supply VARCHAR(10)
-	DECLARE @MDM_Code VARCHAR(10)
+	DECLARE @MDM_Code VARCHAR(20)
 
 	SET @timestamp = getdate()
 	SET @add_date= @timestamp
@@ -1769,8 +1770,8 @@ AS
           BEGIN TRY
         BEGIN
 
-                  INSERT INTO @inserted (requisition_number, requisition_date, intf_product_code,intf_unit_code, quantity,requisition_item_id)
-                  SELECT B.Requisition_str, B.Requisition_dat,i.ProductCode_ID, C.PackSizeValue_dbl, i.QtyOrdered_int, i.requisitionitems_id
+                  INSERT INTO @inserted (requisition_number, requisition_date, intf_product_code,intf_unit_code, quantity,requisition_item_id,sync_status)
+                  SELECT B.Requisition_str, B.Requisition_dat,i.ProductCode_ID, C.PackSizeValue_dbl, i.QtyOrdered_int, i.requisitionitems_id, @sync_status
                   FROM INSERTED i
                         INNER JOIN TblRequisition B ON I.Requisition_ID = B.Requisition_ID
                         INNER JOIN tblProductPackSize C ON i.ProductCode_ID = C.ProductCode_ID
@@ -1941,13 +1942,13 @@ BEGIN
 										,return_number = @Return_number
 										,return_date = @Return_date
 									WHERE return_number IS NULL AND return_date IS NULL AND timestamp IS NULL AND DATEADD(MINUTE, DATEDIFF(MINUTE, 0, GETDATE()), 0) = @Track_Datim
-									FETCH  NEXT 
-									FROM  @Return_tracker1 into @Return_number, @Return_date, @timestamp
 								END 
+							FETCH  NEXT 
+							FROM  @Return_tracker1 into @Return_number, @Return_date, @timestamp
+						END
 						CLOSE @Return_tracker1
 						DEALLOCATE @Return_tracker1
 					-- ========================= EMBED STORE STOCK RETURN =======================================
-						END
 			END
 	END TRY
 	BEGIN CATCH
@@ -2011,7 +2012,6 @@ BEGIN
 	 BEGIN TRY
 		  BEGIN
 		    DECLARE @Return_tracker CURSOR
-			SELECT @MDM_Code = ProductReportCode FROM tblProductPackSize A INNER JOIN INSERTED I ON A.ProductCode_ID = @product_code
 			SET @Return_tracker = CURSOR FOR
 				SELECT Inserted.ProductCode_ID,Inserted.BatchNumber_str, Inserted.QtyReturned_int,Inserted.Expiry_dat FROM Inserted
 			OPEN  @Return_tracker
@@ -2021,6 +2021,7 @@ BEGIN
 			BEGIN		
 				
 				SELECT   @unit_code = dbo.tblProductPackSize.PackSizeValue_dbl FROM tblProductPackSize WHERE tblProductPackSize.ProductCode_ID = @product_code
+				SELECT @MDM_Code = ProductReportCode FROM tblProductPackSize A INNER JOIN INSERTED I ON A.ProductCode_ID = @product_code
 						
 				IF (@Batch_number IS NOT NULL AND @expiry_date IS NOT NULL AND @quantity >0  AND @MDM_Code IS NOT NULL)
 					BEGIN
@@ -2071,6 +2072,7 @@ AS
 	DECLARE @Type_str VARCHAR(10)
 	DECLARE @Reference_str VARCHAR(50)
 
+	SET @timestamp = getdate()
 	SELECT  @ProductCode=INSERTED.ProductCode_ID,@Reference_str =Inserted.Reference_str, @Type_str=inserted.Type_str, @BatchNumber_str=INSERTED.BatchNumber_str, @Expiry_dat=INSERTED.Expiry_dat, @Quantity_int=INSERTED.Quantity_int, @SortDate_dat=INSERTED.SortDate_dat FROM INSERTED
 	SELECT  @unit_code = dbo.tblProductPackSize.PackSizeValue_dbl FROM tblProductPackSize WHERE tblProductPackSize.ProductCode_ID = @ProductCode
 	SELECT  @MDM_Code = ProductReportCode FROM tblProductPackSize A INNER JOIN INSERTED I ON A.ProductCode_ID = @ProductCode
@@ -2096,7 +2098,7 @@ AS
 					 (
 						intf_facility_code, timestamp, return_number, return_date, intf_product_code, batch_number,intf_unit_code, quantity, expiry_date, sync_status)
 					VALUES 
-						(@Supplier, @timestamp, @Reference_str, GETDATE(), @MDM_Code, @BatchNumber_str,@unit_code, @Quantity_int, @Expiry_dat, 0)
+						(@facility_code, @timestamp, @Reference_str, GETDATE(), @MDM_Code, @BatchNumber_str,@unit_code, @Quantity_int, @Expiry_dat, 0)
 			END
 		END TRY
 		BEGIN CATCH
@@ -2114,7 +2116,7 @@ ELSE
 					INSERT INTO [dbo].[intf_stock_return] 
 					    (intf_facility_code, timestamp, return_number, return_date, intf_product_code, batch_number,intf_unit_code, quantity, expiry_date, sync_status)
 					VALUES 
-						(@Supplier, @timestamp, @Reference_str, GETDATE(), @MDM_Code, @BatchNumber_str,@unit_code, @Quantity_int, @Expiry_dat, 0)
+						(@facility_code, @timestamp, @Reference_str, GETDATE(), @MDM_Code, @BatchNumber_str,@unit_code, @Quantity_int, @Expiry_dat, 0)
 			END
 		END TRY
 		BEGIN CATCH

@@ -193,6 +193,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    service.WriteToFile("ERROR: " + e.Message);
                 }
             });
         }
@@ -276,11 +277,10 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                 try
                 {
-                    // AssumeUniversal makes the parsed value come back converted to local time;
-                    // east of UTC the date part stays the same, while west of UTC it can fall on
-                    // the previous day before being reformatted below.
-                    DateTime convertedDateFrom = DateTime.ParseExact(dateFrom, dateFormats, provider, DateTimeStyles.AssumeUniversal);
-                    DateTime convertedDateTo = DateTime.ParseExact(dateTo, dateFormats, provider, DateTimeStyles.AssumeUniversal);
+                    // The dates carry no time zone and are read as they are, so the date part
+                    // stays the same in any time zone.
+                    DateTime convertedDateFrom = DateTime.ParseExact(dateFrom, dateFormats, provider, DateTimeStyles.None);
+                    DateTime convertedDateTo = DateTime.ParseExact(dateTo, dateFormats, provider, DateTimeStyles.None);
 
                     string convertedDateFromString = convertedDateFrom.ToString("yyyy-MM-dd");
                     string convertedDateToString = convertedDateTo.ToString("yyyy-MM-dd");

@@ -38,11 +38,35 @@ namespace RxSolutionSyncApp.Tests
 
             await new StockBatchFile().checkStockTableExits();
 
-            var firstDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            Assert.Equal(new[] { "GetStockBalancesBetweenTwoDates", "GetStockBalancesBetweenTwoDates @DateFrom=" + firstDay.ToString("yyyy-MM-dd"),
-                "GetStockBalancesBetweenTwoDates @DateTo=" + firstDay.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"),
-                "GetStockBalancesBetweenTwoDates @EDL=0", "CreateInterfaceTables", "RXTriggerProcedure" }, Calls());
+            Assert.Equal(MonthsBalances().Concat(new[] { "CreateInterfaceTables", "RXTriggerProcedure" }), Calls());
             Assert.Contains("INFO: AMC Data Calculated successfully", Log());
+
+            // West of UTC the balances still run from the first to the last day of the month.
+            Sql("DELETE FROM rpc_calls");
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                SetTimeZone("America/New_York");
+                await new StockBatchFile().checkStockTableExits();
+                Assert.Equal(MonthsBalances(), Calls().Take(4));
+            }
+            finally
+            {
+                SetTimeZone(zone);
+            }
+        }
+
+        static string[] MonthsBalances()
+        {
+            var firstDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+            return new[] { "GetStockBalancesBetweenTwoDates", "GetStockBalancesBetweenTwoDates @DateFrom=" + firstDay.ToString("yyyy-MM-dd"),
+                "GetStockBalancesBetweenTwoDates @DateTo=" + firstDay.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"), "GetStockBalancesBetweenTwoDates @EDL=0" };
+        }
+
+        static void SetTimeZone(string zone)
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
         }
 
         [Fact]
