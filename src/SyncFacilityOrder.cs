@@ -41,7 +41,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 }
 
                 NewRecordsCheck newrecordcheck = new NewRecordsCheck();
-                new DateConverter();
                 // The page count comes from the number of new orders, with 50 orders per page; for
                 // example, 120 orders gives ceiling(2.4) = 3 pages. The query inside the loop reads
                 // at most 50 unsent rows; once sent they are marked and deleted, so the next pass

@@ -51,7 +51,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     service.WriteToFile(message);
                     return;
                 }
-                DateConverter dateConverter = new DateConverter();
                 // This is the number of passes, at 50 records per pass. For example, 120 new
                 // records give 120 / 50 = 2.4, rounded up to 3 passes. A count of 0 gives 0 passes
                 // and only the "no data" message.

@@ -7,7 +7,6 @@ using System.Data;
 using System.Data.SqlClient;
 using RxSolutionSyncApp.config;
 using RxSolutionSyncApp.GenericTasks;
-using RxSolutionSyncApp.models;
 using System.Threading.Tasks;
 
 namespace RxSolutionSyncApp.APISyncTasks
@@ -52,7 +51,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     return;
             }
 
-                DateConverter dateConverter = new DateConverter();
                 // The number of passes at 50 records each, rounded up. For example, 51 new records
                 // give 51 / 50 = 1.02, so 2 passes; 0 records give 0 passes and the "no data"
                 // message.
@@ -64,7 +62,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     {
                         try
                         {
-                            StoreStock myStock = new StoreStock();
                             List<string> ProductBatches = new List<string>();
 
                             // Unlike the pharmacy query, this one has no id-not-null filter. Rows

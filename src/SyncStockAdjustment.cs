@@ -53,7 +53,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     return;
                 }
 
-                DateConverter dateConverter = new DateConverter();
                 // Passes of 50 records each, rounded up. For example, 100 records give exactly 2
                 // passes, and 101 give 2.02, so 3 passes. Zero records give the "no data" message.
                 Double rcount = Math.Ceiling(new NewRecordsCheck().NewAdjustmentCount() / Convert.ToDouble(50));

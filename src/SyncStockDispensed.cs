@@ -50,7 +50,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     return;
                 }
 		
-                DateConverter dc = new DateConverter();
                 NewRecordsCheck TransfersRecordNo = new NewRecordsCheck();
 		
                 // The page count comes from NewDispensedCount rounded up to whole pages of 50, so

@@ -49,7 +49,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     return;
                 }
 
-                DateConverter dc = new DateConverter();
                 NewRecordsCheck TransfersRecordNo = new NewRecordsCheck();
 
                 // The page count comes from NewIssuesCount rounded up to whole pages of 50, so 51

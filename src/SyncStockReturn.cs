@@ -41,7 +41,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     service.WriteToFile(errorMessage);
                     return;
                 }
-                var dateconverter = new DateConverter();
                 // Number of passes is the pending count divided by 50, rounded up: 120 pending
                 // returns gives 3 passes, 50 gives 1, 0 gives 0 and exits below.
                 var Requiredcount = (int)Math.Ceiling((decimal)new NewRecordsCheck().NewReturnCount() / 50);

@@ -57,7 +57,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     }
                     else
                     {
-                        DateConverter dateConverter = new DateConverter();
                         NewRecordsCheck newRecords = new NewRecordsCheck();
                         int Records = newRecords.NewGoodsReceivedCount();
                         // Number of passes, one per 50 new records, rounded up: 120 records give 3

@@ -52,7 +52,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     }
                     else
                     {
-                        DateConverter dateConverter = new DateConverter();
                         NewRecordsCheck newRecords = new NewRecordsCheck();
                         int Records = newRecords.NewInternetStatusCount();
                         // Passes are Records / 50 rounded up: 51 rows give 2 passes and 0 rows

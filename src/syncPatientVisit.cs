@@ -48,7 +48,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                     }
                     else
                     {
-                        DateConverter dateConverter = new DateConverter();
                         NewRecordsCheck newRecords = new NewRecordsCheck();
                         int Records = newRecords.NewPatientVisitCount();
                         // Pass count is ceil(Records / 50): 101 visits give 3 passes. The query

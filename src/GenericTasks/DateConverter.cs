@@ -1,6 +1,0 @@
-namespace RxSolutionSyncApp.GenericTasks
-{
-    class DateConverter
-    {
-    }
-}

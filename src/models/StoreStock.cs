@@ -1,6 +1,0 @@
-namespace RxSolutionSyncApp.models
-{
-    class StoreStock
-    {
-    }
-}
