@@ -24,11 +24,8 @@ namespace RxSolutionSyncApp.APISyncTasks
         {
             await Task.Run(() =>
             {
-                string pullDate = Config.Default.PULL_DATE;
-                string GATEWAY_URL = Config.Default.GATEWAY_URL;
                 string DATABASE_NAME = Config.Default.LOCAL_DATABASE;
                 string DATABASE_SOURCE = Config.Default.DATABASE_SOURCE;
-                string FACILITY_LEVELOFCARE = Config.Default.LEVELOFCARE;
                 string DBUSER = Config.Default.DATABASE_USER_NAME;
                 string DBPASSWORD = Config.Default.DATABASE_PASSWORD;
 
@@ -257,9 +254,6 @@ namespace RxSolutionSyncApp.APISyncTasks
         {
             try
             {
-                // currentMonth is not used; the range below is built from startOfMonth instead.
-                DateTime currentMonth = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-
                 DateTime currentDate = DateTime.Now;
                 DateTime startOfMonth = new DateTime(currentDate.Year, currentDate.Month, 1);
                 // The last day of the month is found by stepping to the first of next month and
@@ -284,18 +278,6 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                     string convertedDateFromString = convertedDateFrom.ToString("yyyy-MM-dd");
                     string convertedDateToString = convertedDateTo.ToString("yyyy-MM-dd");
-
-                    // myParam1 and myParam2 are built here but never added to SqlCmd; the values
-                    // actually sent are the ones set on SqlCmd.Parameters below.
-                    SqlParameter myParam1 = new SqlParameter();
-                    myParam1.SqlDbType = System.Data.SqlDbType.Date;
-                    myParam1.ParameterName = "@DateFrom";
-                    myParam1.Value = convertedDateFromString;
-
-                    SqlParameter myParam2 = new SqlParameter();
-                    myParam2.SqlDbType = System.Data.SqlDbType.Date;
-                    myParam2.ParameterName = "@DateTo";
-                    myParam2.Value = convertedDateToString;
 
 
                     conn.Open();

@@ -16,11 +16,8 @@ namespace RxSolutionSyncApp.APISyncTasks
         {
             await Task.Run(() =>
             {
-                string lastpull = Config.Default.PULL_DATE;
-                string base_url = Config.Default.GATEWAY_URL;
                 string DATABASE_NAME = Config.Default.LOCAL_DATABASE;
                 string DATABASE_SOURCE = Config.Default.DATABASE_SOURCE;
-                string LEVEL_OF_ACCESS = Config.Default.LEVELOFCARE;
                 string USERNAME = Config.Default.DATABASE_USER_NAME;
                 string PASSWORD = Config.Default.DATABASE_PASSWORD;
 

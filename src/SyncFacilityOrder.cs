@@ -90,7 +90,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // The items are built into a JSON array by hand from objects that were
                             // serialized one at a time.
                             string body = "[" + string.Join(",", newOrderlist) + "]";
-                            string LocalIDs = string.Join(",", LocalIds);
                             string systemroute = "GENERAL";
                             string tokenvalue = service.Decrypt(Tokenfromlocal);
                             // Unlike the other fields, the token is inserted without escaping.

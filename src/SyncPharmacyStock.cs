@@ -29,10 +29,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 var Base_Url = Config.Default.GATEWAY_URL;
                 String facility_code = Config.Default.FACILITY_CODE;
                 String sourcesystem = "RxSolution";
-                String db = Config.Default.LOCAL_DATABASE;
-                String source = Config.Default.DATABASE_SOURCE;
-                String user_name = Config.Default.DATABASE_USER_NAME;
-                String password = Config.Default.DATABASE_PASSWORD;
                 // Reads the token and API key from the executable's own appSettings, not from the
                 // Config.Default settings used for the URL and database.
                 var appSettings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
@@ -100,7 +96,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // The objects are joined by hand into a JSON array, so each element
                             // must already be valid JSON on its own.
                             string dataobject = "[" + String.Join(",", syncData) + "]";
-                            string itemslist = String.Join(",", ProductBatches);
                             string json_synctype = "GENERAL";
                             var Newtoken = service.Decrypt(token);
                             // The envelope tells the gateway where to route the items
@@ -119,7 +114,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 var payload = JsonConvert.DeserializeObject<DictionaryData>(response.Content);
                                 var data_saved = payload.Data;
                                 var returncode = payload.Code;
-                                var returnmessage = payload.Message;
                                 // The gateway reports a refused token in the data field rather
                                 // than the return code, so it is checked first and nothing is
                                 // marked as sent.

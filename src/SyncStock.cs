@@ -28,10 +28,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 var Base_Url = Config.Default.GATEWAY_URL;
                 String facility_code = Config.Default.FACILITY_CODE;
                 String sourcesystem = "RxSolution";
-                String db = Config.Default.LOCAL_DATABASE;
-                String source = Config.Default.DATABASE_SOURCE;
-                String user_name = Config.Default.DATABASE_USER_NAME;
-                String password = Config.Default.DATABASE_PASSWORD;
                 // The token and API key come from the executable's appSettings, kept apart from
                 // the Config.Default gateway and database settings.
                 var appSettings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
@@ -102,7 +98,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // The array is built by string joining, which relies on each element
                             // already being serialised JSON.
                             string dataobject = "[" + String.Join(",", syncData) + "]";
-                            string itemslist = String.Join(",", ProductBatches);
                             string json_synctype = "GENERAL";
                             var Newtonsoft_token = service.Decrypt(token);
                             // The gateway routes on "destination" and authorises on the decrypted
@@ -120,7 +115,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 var payload = JsonConvert.DeserializeObject<DictionaryData>(response.Content);
                                 var data_saved = payload.Data;
                                 var returncode = payload.Code;
-                                var returnmessage = payload.Message;
                                 // Access refusal arrives in the data field, not the return code,
                                 // so it is handled before the code is examined, and nothing is
                                 // marked as sent.

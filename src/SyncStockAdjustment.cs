@@ -30,10 +30,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 var Base_Url = Config.Default.GATEWAY_URL;
                 String facility_code = Config.Default.FACILITY_CODE;
                 String sourcesystem = "RxSolution";
-                String db = Config.Default.LOCAL_DATABASE;
-                String source = Config.Default.DATABASE_SOURCE;
-                String user_name = Config.Default.DATABASE_USER_NAME;
-                String password = Config.Default.DATABASE_PASSWORD;
                 // The token and API key are read from the executable's appSettings, separate from
                 // the Config.Default values.
                 var appSettings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
@@ -108,7 +104,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // already be serialised JSON.
                             string dataobject = "[" + String.Join(",", syncData) + "]";
                             //Sending data
-                            string itemslist = String.Join(",", ProductBatches);
                             string json_synctype = "GENERAL";
                             var Newtonsoft_token = service.Decrypt(token);
                             // The envelope routes to "stockadjustment" and carries the decrypted
@@ -126,7 +121,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 var payload = JsonConvert.DeserializeObject<DictionaryData>(response.Content);
                                 var data_saved = payload.Data;
                                 var returncode = payload.Code;
-                                var returnmessage = payload.Message;
                                 
 
                                 // A refused token shows up in the data field, so it is checked

@@ -26,11 +26,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 string FACILITY_CODE = Config.Default.FACILITY_CODE;
                 string SOFTWARE = "RxSolution";
 
-                string LOCAL_DATABASE = Config.Default.LOCAL_DATABASE;
-                string DATABASE_SOURCE = Config.Default.DATABASE_SOURCE;
-                string DATABASE_USER_NAME = Config.Default.DATABASE_USER_NAME;
-                string DATABASE_PASSWORD = Config.Default.DATABASE_PASSWORD;
-
                 Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 string storedtoken = configFile.AppSettings.Settings["token"].Value;
                 string error;
@@ -115,7 +110,6 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                         allStockIssueListJsonStrings.AddRange(allIndividualStockIssueListJsonStrings);
                         string allJoinedStockIssueJsonStrings = "[" + String.Join(",", allStockIssueListJsonStrings) + "]";
-                        string joinedID = String.Join(",", allIds);
 
                         string systemroute = "GENERAL";
                         string tokenV1 = service.Decrypt(storedtoken);

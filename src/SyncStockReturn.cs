@@ -22,10 +22,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                 var url = Config.Default.GATEWAY_URL;
                 var FacilityCode = Config.Default.FACILITY_CODE;
                 var application = "RxSolution";
-                var database_local = Config.Default.LOCAL_DATABASE;
-                var database_source = Config.Default.DATABASE_SOURCE;
-                var database_user = Config.Default.DATABASE_USER_NAME;
-                var database_pass = Config.Default.DATABASE_PASSWORD;
                 Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 var tokenValue = configuration.AppSettings.Settings["token"].Value;
                 if (string.IsNullOrEmpty(configuration.AppSettings.Settings["api_key"].Value))
