@@ -61,7 +61,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                             DataTable result = GetData("SELECT TOP 50 [intf_order_id],[intf_facility_code],[timestamp],[order_date],[intf_product_code],[intf_unit_code],[quantity],[supplier_code],[order_number],[whs_order_ref],[sync_status] FROM intf_facility_order WHERE [sync_status] =0 AND whs_order_ref IS NOT NULL AND order_number IS NOT NULL AND quantity IS NOT NULL AND intf_product_code IS NOT NULL");
 
                             List<String> orderList = new List<String>();
-                            List<string> newOrderlist = new List<string>();
                             // LocalIds holds this pass's IDs only, so a successful pass marks just
                             // the orders it sent.
                             List<String> LocalIds = new List<String>();
@@ -86,10 +85,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 }, Formatting.Indented);
                                 orderList.Add(orderdata);
                             }
-                            newOrderlist.AddRange(orderList);
                             // The items are built into a JSON array by hand from objects that were
                             // serialized one at a time.
-                            string body = "[" + string.Join(",", newOrderlist) + "]";
+                            string body = "[" + string.Join(",", orderList) + "]";
                             string systemroute = "GENERAL";
                             string tokenvalue = service.Decrypt(Tokenfromlocal);
                             // Unlike the other fields, the token is inserted without escaping.

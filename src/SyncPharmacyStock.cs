@@ -68,7 +68,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                         " AND batch_number IS NOT NULL AND quantity IS NOT NULL AND expiry_date IS NOT NULL";
                             var data = GetData(selectsql);
                             //Generate sync data
-                            var syncData = new List<string>();
                             var itemlist = new List<string>();
                             for (int d = 0; d < data.Rows.Count; d++)
                             {
@@ -92,10 +91,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 Newtonsoft.Json.Formatting.Indented);
                                 itemlist.Add(single);
                             }
-                            syncData.AddRange(itemlist);
                             // The objects are joined by hand into a JSON array, so each element
                             // must already be valid JSON on its own.
-                            string dataobject = "[" + String.Join(",", syncData) + "]";
+                            string dataobject = "[" + String.Join(",", itemlist) + "]";
                             string json_synctype = "GENERAL";
                             var Newtoken = service.Decrypt(token);
                             // The envelope tells the gateway where to route the items

@@ -70,7 +70,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     "AND batch_number IS NOT NULL AND quantity IS NOT NULL AND expiry_date IS NOT NULL";
                             var data = GetData(selectsql);
                             //Generate sync data
-                            var syncData = new List<string>();
                             var itemlist = new List<string>();
                             for (int d = 0; d < data.Rows.Count; d++)
                             {
@@ -94,10 +93,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 Newtonsoft.Json.Formatting.Indented);
                                 itemlist.Add(single);
                             }
-                            syncData.AddRange(itemlist);
                             // The array is built by string joining, which relies on each element
                             // already being serialised JSON.
-                            string dataobject = "[" + String.Join(",", syncData) + "]";
+                            string dataobject = "[" + String.Join(",", itemlist) + "]";
                             string json_synctype = "GENERAL";
                             var Newtonsoft_token = service.Decrypt(token);
                             // The gateway routes on "destination" and authorises on the decrypted

@@ -69,7 +69,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                         " AND adjustment_reason IS NOT NULL AND adjustment_date IS NOT NULL AND intf_product_code IS NOT NULL AND batch_number IS NOT NULL";
                             var data = GetData(selectsql);
                             //Generate sync data
-                            var syncData = new List<string>();
                             var itemlist = new List<string>();
                             for (int d = 0; d < data.Rows.Count; d++)
                             {
@@ -99,10 +98,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 itemlist.Add(single);
                                 #endregion
                             }
-                            syncData.AddRange(itemlist);
                             // The items array is assembled by string joining, so each element must
                             // already be serialised JSON.
-                            string dataobject = "[" + String.Join(",", syncData) + "]";
+                            string dataobject = "[" + String.Join(",", itemlist) + "]";
                             //Sending data
                             string json_synctype = "GENERAL";
                             var Newtonsoft_token = service.Decrypt(token);

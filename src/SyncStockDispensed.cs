@@ -70,7 +70,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                         DataTable stockDispensed = GetData("SELECT TOP 50 [intf_disp_id],[intf_facility_code],[timestamp],[dispense_date],[intf_product_code],[intf_unit_code],[batch_number],[quantity],[patient_code],[expiry_date],[sync_status] FROM intf_stock_dispensed WHERE [sync_status] = 0");
 
                         var allIndividualStockDispensedListJsonStrings = new List<String>();
-                        var allStockDispensedListJsonStrings = new List<String>();
                         var allIds = new List<String>();
 
                         for (int g = 0; g < stockDispensed.Rows.Count; g++)
@@ -109,8 +108,7 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                         }
 
-                        allStockDispensedListJsonStrings.AddRange(allIndividualStockDispensedListJsonStrings);
-                        string allJoinedStockDispensedJsonStrings = "[" + String.Join(",", allStockDispensedListJsonStrings) + "]";
+                        string allJoinedStockDispensedJsonStrings = "[" + String.Join(",", allIndividualStockDispensedListJsonStrings) + "]";
 
                         string systemroute = "GENERAL";
                         string tokenV1 = service.Decrypt(storedtoken);

@@ -69,7 +69,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                         DataTable stockIssue = GetData("SELECT TOP 50 [intf_issue_id],[intf_facility_code],[timestamp],[issue_number],[requisition_number],[issue_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM intf_stock_issue WHERE [sync_status] = 0");
 
                         var allIndividualStockIssueListJsonStrings = new List<String>();
-                        var allStockIssueListJsonStrings = new List<String>();
                         var allIds = new List<String>();
 
                         for (int g = 0; g < stockIssue.Rows.Count; g++)
@@ -108,8 +107,7 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                         }
 
-                        allStockIssueListJsonStrings.AddRange(allIndividualStockIssueListJsonStrings);
-                        string allJoinedStockIssueJsonStrings = "[" + String.Join(",", allStockIssueListJsonStrings) + "]";
+                        string allJoinedStockIssueJsonStrings = "[" + String.Join(",", allIndividualStockIssueListJsonStrings) + "]";
 
                         string systemroute = "GENERAL";
                         string tokenV1 = service.Decrypt(storedtoken);

@@ -70,7 +70,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                             "[quantity],[sync_status],[requisition_item_id] FROM intf_stock_requisition WHERE [sync_status] = 0");
 
                         var allIndividualStockRequisitionListJsonStrings = new List<String>();
-                        var allStockRequisitionListJsonStrings = new List<String>();
                         var allIds = new List<String>();
 
                         // Each pass reads at most 50 rows still at sync_status 0; once sent they
@@ -108,8 +107,7 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                         }
 
-                        allStockRequisitionListJsonStrings.AddRange(allIndividualStockRequisitionListJsonStrings);
-                        string allJoinedStockRequisitionJsonStrings = "[" + String.Join(",", allStockRequisitionListJsonStrings) + "]";
+                        string allJoinedStockRequisitionJsonStrings = "[" + String.Join(",", allIndividualStockRequisitionListJsonStrings) + "]";
 
                         string systemroute = "GENERAL";
                         string tokenV1 = service.Decrypt(storedtoken);

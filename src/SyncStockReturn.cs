@@ -55,7 +55,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                         // reads the next 50.
                         DataTable returndataTable = GetData("SELECT TOP 50 [intf_return_id],[intf_facility_code],[timestamp],[return_number],[return_date],[intf_product_code],[batch_number],[intf_unit_code],[quantity],[expiry_date],[sync_status] FROM [intf_stock_return] WHERE [sync_status] = 0");
                         List<string> rows = new List<string>();
-                        List<string> totalrows = new List<string>();
                         List<String> returnids = new List<string>();
 
                         for (int x = 0; x < returndataTable.Rows.Count; x++)
@@ -78,12 +77,10 @@ namespace RxSolutionSyncApp.APISyncTasks
                             rows.Add(row);
                         }
 
-                        totalrows.AddRange(rows);
-
                         // Each row is already serialized JSON, so the array is built by joining
                         // text rather than serializing a list, which would escape the rows as
                         // strings.
-                        var items = @"[" + string.Join(",", totalrows) + @"]";
+                        var items = @"[" + string.Join(",", rows) + @"]";
 
                         var systemroute = "GENERAL";
                         var token = service.Decrypt(tokenValue);

@@ -117,11 +117,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     }
 
                                     /* add them to the items array */
-                                    List<string> serializedItems = new List<string>();
-                                    serializedItems.AddRange(serializedItemList);
                                     // Builds a JSON array by string join. Zero rows give "[]" and
                                     // the request is still posted.
-                                    string serializedData = "[" + string.Join(",", serializedItems) + "]";
+                                    string serializedData = "[" + string.Join(",", serializedItemList) + "]";
 
                                     /* 3. Build JSON FOR API */
                                     //First, Make API Request

@@ -100,10 +100,8 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     }
 
                                     /* add them to the items array */
-                                    List<string> serializedItems = new List<string>();
-                                    serializedItems.AddRange(serializedItemList);
                                     // Zero selected rows still produce "[]" and a POST.
-                                    string serializedData = "[" + string.Join(",", serializedItems) + "]";
+                                    string serializedData = "[" + string.Join(",", serializedItemList) + "]";
 
                                     /* 3. Build JSON FOR API */
                                     //First, Make API Request
