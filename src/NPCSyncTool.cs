@@ -196,7 +196,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     SqlParameter HealthfacilityCode = new SqlParameter();
                                     HealthfacilityCode.SqlDbType = System.Data.SqlDbType.Int;
                                     HealthfacilityCode.ParameterName = "@Healthfacility";
-                                    HealthfacilityCode.Value = LEVEL_OF_ACCESS.ToString();
+                                    HealthfacilityCode.Value = LEVEL_OF_ACCESS;
                                     HealthfacilityCode.Direction = System.Data.ParameterDirection.Input;
 
                                     using (SqlConnection conn = new SqlConnection(cs))

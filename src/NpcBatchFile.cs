@@ -73,7 +73,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 // procedure taking it as a table-valued parameter cannot be
                                 // created until it exists.
                                 if(tableTypeExist == false) {
-                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.createuserdefinedtable.ToString(), connection);
+                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.createuserdefinedtable, connection);
                                     myCommand.CommandType = CommandType.Text;
                                     myCommand.ExecuteNonQuery();
                                     
@@ -105,7 +105,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     // This refers to the static member of NpcBatchFile holding the
                                     // CREATE script, not the local query string of the same name
                                     // declared above.
-                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.proc_updatePackSize.ToString(), connection);
+                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.proc_updatePackSize, connection);
                                     myCommand.CommandType = CommandType.Text;
                                     myCommand.ExecuteNonQuery();
                                     
@@ -134,7 +134,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 if(triggerProcedureExist == false) {
                                     // As above, this uses the static CREATE script, not the local
                                     // existence check called Rx_Trigger_Procedure.
-                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.Rx_Trigger_Procedure.ToString(), connection);
+                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.Rx_Trigger_Procedure, connection);
                                     myCommand.CommandType = CommandType.Text;
                                     myCommand.ExecuteNonQuery();
                                     
@@ -165,7 +165,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     // The CreateInterfaceTables procedure created here is the one
                                     // that createInterfaceTables later calls by name, so this
                                     // check has to have run first.
-                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.InterfaceTableProcedure.ToString(), connection);
+                                    SqlCommand myCommand = new SqlCommand(NpcBatchFile.InterfaceTableProcedure, connection);
                                     myCommand.CommandType = CommandType.Text;
                                     myCommand.ExecuteNonQuery();
                                     
@@ -206,7 +206,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // The caller must pass a closed connection; Open on an already open connection
                 // throws, and that error would be caught and only printed to the console.
                 conn.Open();
-                SqlCommand myCommand = new SqlCommand(NpcBatchFile.tables_create.ToString(), conn);
+                SqlCommand myCommand = new SqlCommand(NpcBatchFile.tables_create, conn);
                 myCommand.CommandType = CommandType.Text;
                 myCommand.ExecuteNonQuery();
                 service.WriteToFile("TAB-03: Stock Status Staging Tables Created");
@@ -230,7 +230,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             try
             {
                 conn.Open();
-                SqlCommand myCommand = new SqlCommand(NpcBatchFile.create_amc_table.ToString(), conn);
+                SqlCommand myCommand = new SqlCommand(NpcBatchFile.create_amc_table, conn);
                 myCommand.CommandType = CommandType.Text;
                 myCommand.ExecuteNonQuery();
                 service.WriteToFile("TAB-04: Stock Status Staging Tables Created");
@@ -345,7 +345,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // throw.
                 conn.Close();
                 conn.Open();
-                SqlCommand myCommand = new SqlCommand(NpcBatchFile.loadamcdata.ToString(), conn);
+                SqlCommand myCommand = new SqlCommand(NpcBatchFile.loadamcdata, conn);
                 myCommand.CommandType = CommandType.Text;
                 myCommand.ExecuteNonQuery();
                 service.WriteToFile("INFO: AMC Data loaded successfully");

@@ -202,7 +202,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_facility_order] SET sync_status = 1 WHERE intf_order_id = @id", con);
                     // Every ID must parse as an Int32; a value that does not parse stops the loop,
                     // and the error is printed and passed on to the caller.
-                    int id = Convert.ToInt32(ProductBatches[i].ToString());
+                    int id = Convert.ToInt32(ProductBatches[i]);
 
                     cmd.Parameters.AddWithValue("@id", id);
                     cmd.ExecuteNonQuery();

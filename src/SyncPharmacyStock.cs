@@ -50,7 +50,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // This is the number of passes, at 50 records per pass. For example, 120 new
                 // records give 120 / 50 = 2.4, rounded up to 3 passes. A count of 0 gives 0 passes
                 // and only the "no data" message.
-                Double rcount = Math.Ceiling(new NewRecordsCheck().NewPharmacyStockCount() / Convert.ToDouble(50));
+                Double rcount = Math.Ceiling(new NewRecordsCheck().NewPharmacyStockCount() / 50.0);
                 int i = 1;
                 if (rcount > 0)
                 {
@@ -220,7 +220,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                     // The id is bound as a parameter rather than pasted into the SQL text.
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_pharmacy_stock] SET sync_status = 1 WHERE intf_pharm_stock_id = @id", con);
                     
-                    var Id = Convert.ToInt32(ProductBatches[i].ToString());
+                    var Id = Convert.ToInt32(ProductBatches[i]);
                     cmd.Parameters.AddWithValue("@id", Id);
 
                     cmd.ExecuteNonQuery();

@@ -50,7 +50,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 // The number of passes at 50 records each, rounded up. For example, 51 new records
                 // give 51 / 50 = 1.02, so 2 passes; 0 records give 0 passes and the "no data"
                 // message.
-                Double rcount = Math.Ceiling(new NewRecordsCheck().NewStockCount() / Convert.ToDouble(50));
+                Double rcount = Math.Ceiling(new NewRecordsCheck().NewStockCount() / 50.0);
                 int i = 1;
                 if (rcount > 0)
                 {
@@ -245,7 +245,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                     // The id is passed as a parameter, not concatenated into the statement.
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_store_stock] SET sync_status = 1 WHERE intf_stock_id = @id", con);
 
-                    var Id = Convert.ToInt32(ProductBatches[i].ToString());
+                    var Id = Convert.ToInt32(ProductBatches[i]);
                     cmd.Parameters.AddWithValue("@id", Id);
 
                     cmd.ExecuteNonQuery();

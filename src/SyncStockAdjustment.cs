@@ -51,7 +51,7 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                 // Passes of 50 records each, rounded up. For example, 100 records give exactly 2
                 // passes, and 101 give 2.02, so 3 passes. Zero records give the "no data" message.
-                Double rcount = Math.Ceiling(new NewRecordsCheck().NewAdjustmentCount() / Convert.ToDouble(50));
+                Double rcount = Math.Ceiling(new NewRecordsCheck().NewAdjustmentCount() / 50.0);
                 int i = 1;
                 if (rcount > 0)
                 {
@@ -229,7 +229,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                     // The id is bound as a parameter rather than inserted into the SQL text.
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_stock_adjustment] SET sync_status = 1 WHERE intf_adj_id = @id", con);
 
-                    var Id = Convert.ToInt32(ProductBatches[i].ToString());
+                    var Id = Convert.ToInt32(ProductBatches[i]);
                     cmd.Parameters.AddWithValue("@id", Id);
 
                     cmd.ExecuteNonQuery();

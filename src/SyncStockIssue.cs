@@ -129,7 +129,7 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                             // The reply must be JSON with data and returnCode; an empty or odd
                             // body lands in the catch below and only logs the message.
-                            DictionaryData dictObj = JsonConvert.DeserializeObject<DictionaryData>(response.Content); ;
+                            DictionaryData dictObj = JsonConvert.DeserializeObject<DictionaryData>(response.Content);
                             string rContent = dictObj.Data;
                             string errorCode = dictObj.Code;
 
@@ -220,7 +220,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 {
                     SqlCommand command = new SqlCommand("UPDATE [intf_stock_issue] SET sync_status = 1 WHERE intf_issue_id = @id", conn);
 
-                    int productBatch = Convert.ToInt32(ProductBatches[i].ToString());
+                    int productBatch = Convert.ToInt32(ProductBatches[i]);
 
                     command.Parameters.AddWithValue("@id", productBatch);
 

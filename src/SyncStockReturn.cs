@@ -197,7 +197,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 for (int i = 0; i < ProductBatches.Count; i++)
                 {
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_stock_return] SET sync_status = 1 WHERE intf_return_id = @id", conn);
-                    var intvalue = Convert.ToInt32(ProductBatches[i].ToString());
+                    var intvalue = Convert.ToInt32(ProductBatches[i]);
                     cmd.Parameters.AddWithValue("@id", intvalue);
                     cmd.ExecuteNonQuery();
                 }

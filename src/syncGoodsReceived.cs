@@ -266,7 +266,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 for (int i = 0; i < limit; i++)
                 {
                     SqlCommand goods_received_tbl = new SqlCommand("UPDATE [intf_goods_received] SET sync_status = 1 WHERE intf_grn_id = @id", con);
-                    int rowId = Convert.ToInt32(ProductBatches[i].ToString());
+                    int rowId = Convert.ToInt32(ProductBatches[i]);
                     goods_received_tbl.Parameters.AddWithValue("@id", rowId);
                     goods_received_tbl.ExecuteNonQuery();
                 }

@@ -237,7 +237,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 for (int i = 0; i < limit; i++)
                 {
                     SqlCommand internet_status_tbl = new SqlCommand("UPDATE [intf_conn_status] SET sync_status = 1 WHERE intf_conn_id = @id", con);
-                    int rowId = Convert.ToInt32(ProductBatches[i].ToString());
+                    int rowId = Convert.ToInt32(ProductBatches[i]);
                     internet_status_tbl.Parameters.AddWithValue("@id", rowId);
                     internet_status_tbl.ExecuteNonQuery();
                 }

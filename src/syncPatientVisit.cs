@@ -237,7 +237,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                 for (int i = 0; i < limit; i++)
                 {
                     SqlCommand patient_visit_tbl = new SqlCommand("UPDATE [intf_patient_visit] SET sync_status = 1 WHERE intf_visit_id = @id", con);
-                    int rowId = Convert.ToInt32(ProductBatches[i].ToString());
+                    int rowId = Convert.ToInt32(ProductBatches[i]);
                     patient_visit_tbl.Parameters.AddWithValue("@id", rowId);
                     patient_visit_tbl.ExecuteNonQuery();
                 }
