@@ -152,8 +152,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     // Rows are marked synced only after the gateway answers 200,
                                     // and then old records are cleared.
                                     updateStockDispensedTable(allIds);
-                                    NewRecordsCheck deleteRecordsDetails = new NewRecordsCheck();
-                                    deleteRecordsDetails.deleteRecord("[intf_stock_dispensed]");
+                                    TransfersRecordNo.deleteRecord("[intf_stock_dispensed]");
                                 }
                                 catch (Exception e)
                                 {

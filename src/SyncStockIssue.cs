@@ -151,8 +151,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     // Rows are marked synced only after the gateway answers 200,
                                     // and then old records are cleared.
                                     updateStockIssueTable(allIds);
-                                    NewRecordsCheck deleteRecordsDetails = new NewRecordsCheck();
-                                    deleteRecordsDetails.deleteRecord("[intf_stock_issue]");
+                                    TransfersRecordNo.deleteRecord("[intf_stock_issue]");
                                 }
                                 catch (Exception e)
                                 {

@@ -151,8 +151,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                     // Rows are marked synced only after the gateway answers 200,
                                     // and then old records are cleared.
                                     updateStockRequisitionTable(allIds);
-                                    NewRecordsCheck deleteRecordsDetails = new NewRecordsCheck();
-                                    deleteRecordsDetails.deleteRecord("[intf_stock_requisition]");
+                                    TransfersRecordNo.deleteRecord("[intf_stock_requisition]");
                                 }
                                 catch (Exception e)
                                 {

@@ -178,11 +178,10 @@ namespace RxSolutionSyncApp.APISyncTasks
                                                     //Updates Intf Goods Received Table
                                                     updateGoodsReceivedTable(Ids);
                                                     //delete synced records
-                                                    NewRecordsCheck ntf_tbl_records = new NewRecordsCheck();
                                                     // Runs after the status update. The update passes
                                                     // its errors on, so this is skipped if marking
                                                     // failed.
-                                                    ntf_tbl_records.deleteRecord("[intf_goods_received]");
+                                                    newRecords.deleteRecord("[intf_goods_received]");
                                                 }
                                                 catch (Exception exception)
                                                 {

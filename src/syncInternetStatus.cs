@@ -153,10 +153,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                                     //Updates Intf Internet Status Table
                                                     updateInternetStatusTable(Ids);
                                                     //delete synced records
-                                                    NewRecordsCheck ntf_tbl_records = new NewRecordsCheck();
                                                     // Skipped if updateInternetStatusTable failed,
                                                     // because that method passes its errors on.
-                                                    ntf_tbl_records.deleteRecord("[intf_conn_status]");
+                                                    newRecords.deleteRecord("[intf_conn_status]");
                                                 }
                                                 catch (Exception exception)
                                                 {

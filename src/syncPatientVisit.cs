@@ -153,10 +153,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                                                     //Updates Intf Patient Visit Table
                                                     updatePatientVisitTable(Ids);
                                                     //delete synced records
-                                                    NewRecordsCheck ntf_tbl_records = new NewRecordsCheck();
                                                     // Skipped if the status update failed, since that
                                                     // update passes its errors on.
-                                                    ntf_tbl_records.deleteRecord("[intf_patient_visit]");
+                                                    newRecords.deleteRecord("[intf_patient_visit]");
                                                 }
                                                 catch (Exception exception)
                                                 {
