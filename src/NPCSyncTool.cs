@@ -111,8 +111,8 @@ namespace RxSolutionSyncApp.APISyncTasks
                     // through the return code, so this check must come before the code check.
                     if (data == "Endpoint Access Denied")
                     {
-                        String successMessage = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
-                        service.WriteToFile(successMessage);
+                        String accessDenial = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
+                        service.WriteToFile(accessDenial);
                     }
                     else if (responseCode == "200")
                     {
@@ -272,13 +272,12 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                 try
                 {
-                    // Despite the name, this is today's date. The next pull therefore asks for
-                    // changes from today, not from yesterday.
-                    string yesterday = DateTime.Now.ToString("yyyy-MM-dd");
+                    // The next pull asks for changes from today, not from yesterday.
+                    string today = DateTime.Now.ToString("yyyy-MM-dd");
 
                     var configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                     var settings = configFile.AppSettings.Settings;
-                    settings[key].Value = yesterday.ToString();
+                    settings[key].Value = today;
                     // The config file is saved in full and the section refreshed, so later reads
                     // in this process see the new date.
                     configFile.Save(ConfigurationSaveMode.Full, true);

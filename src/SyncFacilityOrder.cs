@@ -22,7 +22,7 @@ namespace RxSolutionSyncApp.APISyncTasks
             {
                 String GATEWAY_URL = Config.Default.GATEWAY_URL;
                 string FACILITY_CODE = Config.Default.FACILITY_CODE;
-                string Systemroute = "RxSolution";
+                string SOFTWARE = "RxSolution";
 
                 Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
@@ -74,7 +74,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 string orderdata = JsonConvert.SerializeObject(new
                                 {
                                     facility_code = FACILITY_CODE,
-                                    rx_user = Systemroute,
+                                    rx_user = SOFTWARE,
                                     product_code = result.Rows[i]["intf_product_code"] == null ? result.Rows[i]["intf_product_code"] : Convert.ToString(result.Rows[i]["intf_product_code"]),
                                     voucher_number = result.Rows[i]["whs_order_ref"] == null ? result.Rows[i]["whs_order_ref"] : Convert.ToString(result.Rows[i]["whs_order_ref"]),
                                     order_number = result.Rows[i]["order_number"] == null ? result.Rows[i]["order_number"] : Convert.ToString(result.Rows[i]["order_number"]),
@@ -111,16 +111,15 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 // again on the next run.
                                 if (data == "Endpoint Access Denied")
                                 {
-                                    String successMessage = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
-                                    service.WriteToFile(successMessage);
+                                    String accessDenial = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
+                                    service.WriteToFile(accessDenial);
                                 }
                                 else if (responseCode == "200")
                                 {
-                                    string SyncStarttime;
                                     try
                                     {
-                                        SyncStarttime = (DateTime.Now.ToString()) + ": INFO - Facility Order data Uploaded: ";
-                                        service.WriteToFile(SyncStarttime);
+                                        string success = (DateTime.Now.ToString()) + ": INFO - Facility Order data Uploaded: ";
+                                        service.WriteToFile(success);
                                         // The rows are marked as sent only after the gateway
                                         // returns code 200.
                                         updateFacilityOrderTable(LocalIds);
@@ -189,7 +188,7 @@ namespace RxSolutionSyncApp.APISyncTasks
         /// Each ID is updated with its own command on one connection, without a transaction. If it
         /// fails partway, the rows updated so far keep sync_status = 1.
         /// </summary>
-        public void updateFacilityOrderTable(List<String> ProductBatches)
+        public void updateFacilityOrderTable(List<String> ids)
         {
 
             try
@@ -197,12 +196,12 @@ namespace RxSolutionSyncApp.APISyncTasks
                 using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
 
-                for (int i = 0; i < ProductBatches.Count; i++)
+                for (int i = 0; i < ids.Count; i++)
                 {
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_facility_order] SET sync_status = 1 WHERE intf_order_id = @id", con);
                     // Every ID must parse as an Int32; a value that does not parse stops the loop,
                     // and the error is printed and passed on to the caller.
-                    int id = Convert.ToInt32(ProductBatches[i]);
+                    int id = Convert.ToInt32(ids[i]);
 
                     cmd.Parameters.AddWithValue("@id", id);
                     cmd.ExecuteNonQuery();

@@ -58,7 +58,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                     {
                         try
                         {
-                            List<string> ProductBatches = new List<string>();
+                            List<string> ids = new List<string>();
                             // Rows missing any field the gateway needs are left out, so they stay
                             // unsent with sync_status 0. A pass takes at most 50 rows; once sent
                             // they are marked and deleted, so the next pass takes the next 50.
@@ -73,7 +73,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                             {
                                 // This pass's ids are collected here because these are the rows
                                 // later marked as sent once the gateway accepts the upload.
-                                ProductBatches.Add(Convert.ToString(data.Rows[d]["intf_pharm_stock_id"]));
+                                ids.Add(Convert.ToString(data.Rows[d]["intf_pharm_stock_id"]));
 
                                 // Each row becomes one JSON object. Dates are sent as yyyy-MM-dd,
                                 // the timestamp as yyyy-MM-ddTHH:mm:ss, and quantity as an
@@ -95,11 +95,11 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // must already be valid JSON on its own.
                             string dataobject = "[" + String.Join(",", itemlist) + "]";
                             string json_synctype = "GENERAL";
-                            var Newtoken = service.Decrypt(token);
+                            var decryptedToken = service.Decrypt(token);
                             // The envelope tells the gateway where to route the items
                             // ("pharmacystock") and carries the decrypted token inside the body,
                             // not in a header.
-                            string requestData = "{\"required\":[{\"destination\":\"pharmacystock\",\"systemroute\":\"" + json_synctype + "\",\"token\":\"" + Newtoken + "\",\"items\":" + dataobject + "}]}";
+                            string requestData = "{\"required\":[{\"destination\":\"pharmacystock\",\"systemroute\":\"" + json_synctype + "\",\"token\":\"" + decryptedToken + "\",\"items\":" + dataobject + "}]}";
 
                             var client = new RestClient(Base_Url);
                             client.Timeout = -1;
@@ -135,7 +135,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                             // The rows are marked as sent before the interface
                                             // table is cleared. A failure in either step is caught
                                             // below and written to the log with its stack trace.
-                                            updatePharmacyStockTable(ProductBatches);
+                                            updatePharmacyStockTable(ids);
                                             //delete records from interface table
 
                                             new NewRecordsCheck().deleteRecord("[intf_pharmacy_stock]");
@@ -165,9 +165,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // the loop always ends after the counted number of passes.
                             i++;
                         }
-                        catch (Exception e9)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine(e9);
+                            Console.WriteLine(ex);
                             i++;
                         }
                     } while (i <= rcount);
@@ -209,18 +209,18 @@ namespace RxSolutionSyncApp.APISyncTasks
         /// parse as an Int32; a bad id stops the remaining updates, and the error is printed and
         /// passed on to the caller.
         /// </summary>
-        public void updatePharmacyStockTable(List<string> ProductBatches)
+        public void updatePharmacyStockTable(List<string> ids)
         {
             try
             {
                 using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
-                for (var i = 0; i < ProductBatches.Count; ++i)
+                for (var i = 0; i < ids.Count; ++i)
                 {
                     // The id is bound as a parameter rather than pasted into the SQL text.
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_pharmacy_stock] SET sync_status = 1 WHERE intf_pharm_stock_id = @id", con);
                     
-                    var Id = Convert.ToInt32(ProductBatches[i]);
+                    var Id = Convert.ToInt32(ids[i]);
                     cmd.Parameters.AddWithValue("@id", Id);
 
                     cmd.ExecuteNonQuery();

@@ -58,7 +58,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                     {
                         try
                         {
-                            List<string> ProductBatches = new List<string>();
+                            List<string> ids = new List<string>();
 
                             // Unlike the pharmacy query, this one has no id-not-null filter. Rows
                             // lacking product, unit, batch, quantity or expiry stay unsent. A pass
@@ -75,7 +75,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                             {
                                 // This pass's ids decide which rows are flagged as sent after the
                                 // gateway accepts the upload.
-                                ProductBatches.Add(Convert.ToString(data.Rows[d]["intf_stock_id"]));
+                                ids.Add(Convert.ToString(data.Rows[d]["intf_stock_id"]));
 
                                 // One JSON object per row. Expiry is formatted as yyyy-MM-dd, the
                                 // timestamp as yyyy-MM-ddTHH:mm:ss, and quantity is converted to
@@ -97,10 +97,10 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // already being serialised JSON.
                             string dataobject = "[" + String.Join(",", itemlist) + "]";
                             string json_synctype = "GENERAL";
-                            var Newtonsoft_token = service.Decrypt(token);
+                            var decryptedToken = service.Decrypt(token);
                             // The gateway routes on "destination" and authorises on the decrypted
                             // token carried in the body.
-                            string requestData = "{\"required\":[{\"destination\":\"stockonhand\",\"systemroute\":\"" + json_synctype + "\",\"token\":\"" + Newtonsoft_token + "\",\"items\":" + dataobject + "}]}";
+                            string requestData = "{\"required\":[{\"destination\":\"stockonhand\",\"systemroute\":\"" + json_synctype + "\",\"token\":\"" + decryptedToken + "\",\"items\":" + dataobject + "}]}";
 
                             var client = new RestClient(Base_Url);
                             client.Timeout = -1;
@@ -136,7 +136,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                             // Rows are flagged as sent first, then the interface
                                             // table is cleared; errors from either step are logged
                                             // with their stack trace.
-                                            updateStockStatusTable(ProductBatches);
+                                            updateStockStatusTable(ids);
                                             //delete records from interface table
 
                                             new NewRecordsCheck().deleteRecord("[intf_store_stock]");
@@ -234,18 +234,18 @@ namespace RxSolutionSyncApp.APISyncTasks
         /// fails, the updates after it are skipped and the error is printed and passed on to the
         /// caller.
         /// </summary>
-        public void updateStockStatusTable(List<string> ProductBatches)
+        public void updateStockStatusTable(List<string> ids)
         {
             try
             {
                 using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
-                for (var i = 0; i < ProductBatches.Count; ++i)
+                for (var i = 0; i < ids.Count; ++i)
                 {
                     // The id is passed as a parameter, not concatenated into the statement.
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_store_stock] SET sync_status = 1 WHERE intf_stock_id = @id", con);
 
-                    var Id = Convert.ToInt32(ProductBatches[i]);
+                    var Id = Convert.ToInt32(ids[i]);
                     cmd.Parameters.AddWithValue("@id", Id);
 
                     cmd.ExecuteNonQuery();

@@ -59,7 +59,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                     {
                         try
                         {
-                            List<string> ProductBatches = new List<string>();
+                            List<string> ids = new List<string>();
                             //Getting Stock Adjustment Data
                             // At most 50 rows a pass; once sent they are marked and deleted, so
                             // the next pass takes the next 50.
@@ -74,7 +74,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                             {
                                 // This pass's ids are the rows flagged as sent once the gateway
                                 // returns "200".
-                                ProductBatches.Add(Convert.ToString(data.Rows[d]["intf_adj_id"]));
+                                ids.Add(Convert.ToString(data.Rows[d]["intf_adj_id"]));
 
                                 #region Converting to array
                                 // Expiry and quantity are tested for DBNull, so a missing value is
@@ -103,10 +103,10 @@ namespace RxSolutionSyncApp.APISyncTasks
                             string dataobject = "[" + String.Join(",", itemlist) + "]";
                             //Sending data
                             string json_synctype = "GENERAL";
-                            var Newtonsoft_token = service.Decrypt(token);
+                            var decryptedToken = service.Decrypt(token);
                             // The envelope routes to "stockadjustment" and carries the decrypted
                             // token in the body.
-                            string requestData = "{\"required\":[{\"destination\":\"stockadjustment\",\"systemroute\":\"" + json_synctype + "\",\"token\":\"" + Newtonsoft_token + "\",\"items\":" + dataobject + "}]}";
+                            string requestData = "{\"required\":[{\"destination\":\"stockadjustment\",\"systemroute\":\"" + json_synctype + "\",\"token\":\"" + decryptedToken + "\",\"items\":" + dataobject + "}]}";
 
                             var client = new RestClient(Base_Url);
                             client.Timeout = -1;
@@ -143,7 +143,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                                             // Rows are flagged as sent before the interface table
                                             // is cleared. An exception in either step is logged
                                             // with its stack trace.
-                                            updateStockAdjustmentTable(ProductBatches);
+                                            updateStockAdjustmentTable(ids);
                                             //delete records from interface table
 
                                             new NewRecordsCheck().deleteRecord("[intf_stock_adjustment]");
@@ -218,18 +218,18 @@ namespace RxSolutionSyncApp.APISyncTasks
         /// Sets sync_status to 1 for each id over a single connection. A non-Int32 id stops the
         /// remaining updates, and the error is printed and passed on to the caller.
         /// </summary>
-        public void updateStockAdjustmentTable(List<string> ProductBatches)
+        public void updateStockAdjustmentTable(List<string> ids)
         {
             try
             {
                 using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
-                for (var i = 0; i < ProductBatches.Count; ++i)
+                for (var i = 0; i < ids.Count; ++i)
                 {
                     // The id is bound as a parameter rather than inserted into the SQL text.
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_stock_adjustment] SET sync_status = 1 WHERE intf_adj_id = @id", con);
 
-                    var Id = Convert.ToInt32(ProductBatches[i]);
+                    var Id = Convert.ToInt32(ids[i]);
                     cmd.Parameters.AddWithValue("@id", Id);
 
                     cmd.ExecuteNonQuery();

@@ -44,11 +44,11 @@ namespace RxSolutionSyncApp.APISyncTasks
                     return;
                 }
 
-                NewRecordsCheck TransfersRecordNo = new NewRecordsCheck();
+                NewRecordsCheck newRecords = new NewRecordsCheck();
 
                 // The page count comes from NewIssuesCount rounded up to whole pages of 50, so 51
                 // new rows give 2 passes and 0 rows give 0.
-                int pages = (int)Math.Ceiling(TransfersRecordNo.NewIssuesCount() / 50.0);
+                int pages = (int)Math.Ceiling(newRecords.NewIssuesCount() / 50.0);
                 int page = 1;
 
                 // With no pages the task logs and ends before any request, so an empty table sends
@@ -110,11 +110,11 @@ namespace RxSolutionSyncApp.APISyncTasks
                         string allJoinedStockIssueJsonStrings = "[" + String.Join(",", allIndividualStockIssueListJsonStrings) + "]";
 
                         string systemroute = "GENERAL";
-                        string tokenV1 = service.Decrypt(storedtoken);
+                        string decryptedToken = service.Decrypt(storedtoken);
 
                         // The envelope is built by string concatenation, so the token and route go
                         // into the JSON as they are, without escaping.
-                        string json = "{\"required\":[{\"destination\":\"stockissue\",\"systemroute\":\"" + systemroute + "\",\"token\":\"" + tokenV1 + "\",\"items\":" + allJoinedStockIssueJsonStrings + "}]}";
+                        string json = "{\"required\":[{\"destination\":\"stockissue\",\"systemroute\":\"" + systemroute + "\",\"token\":\"" + decryptedToken + "\",\"items\":" + allJoinedStockIssueJsonStrings + "}]}";
 
                         RestClient client = new RestClient(GATEWAY_URL);
                         // A timeout of -1 lets the request wait with no limit.
@@ -130,28 +130,28 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // The reply must be JSON with data and returnCode; an empty or odd
                             // body lands in the catch below and only logs the message.
                             DictionaryData dictObj = JsonConvert.DeserializeObject<DictionaryData>(response.Content);
-                            string rContent = dictObj.Data;
-                            string errorCode = dictObj.Code;
+                            string returnData = dictObj.Data;
+                            string code = dictObj.Code;
 
                             // The access-denied text in data is checked before the code, so that
                             // reply never marks rows synced.
-                            if (rContent == "Endpoint Access Denied")
+                            if (returnData == "Endpoint Access Denied")
                             {
                                 string accessDenial = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
                                 service.WriteToFile(accessDenial);
                             }
-                            else if (errorCode == "200")
+                            else if (code == "200")
                             {
                                 //create a file to log some API response
                                 try
                                 {
-                                    string rCode = DateTime.Now.ToString() + ": INFO - Stock Issue data Uploaded: ";
-                                    service.WriteToFile(rCode);
+                                    string success = DateTime.Now.ToString() + ": INFO - Stock Issue data Uploaded: ";
+                                    service.WriteToFile(success);
 
                                     // Rows are marked synced only after the gateway answers 200,
                                     // and then old records are cleared.
                                     updateStockIssueTable(allIds);
-                                    TransfersRecordNo.deleteRecord("[intf_stock_issue]");
+                                    newRecords.deleteRecord("[intf_stock_issue]");
                                 }
                                 catch (Exception e)
                                 {
@@ -209,19 +209,19 @@ namespace RxSolutionSyncApp.APISyncTasks
         /// Sets sync_status to 1 for each id, one UPDATE per id on a single open connection; each
         /// id must parse as an int.
         /// </summary>
-        public void updateStockIssueTable(List<string> ProductBatches)
+        public void updateStockIssueTable(List<string> ids)
         {
             try
             {
                 using SqlConnection conn = new SqlConnection(config.DatabaseConnection.getLocalConnectionString());
                 conn.Open();
-                for (int i = 0; i < ProductBatches.Count; i++)
+                for (int i = 0; i < ids.Count; i++)
                 {
                     SqlCommand command = new SqlCommand("UPDATE [intf_stock_issue] SET sync_status = 1 WHERE intf_issue_id = @id", conn);
 
-                    int productBatch = Convert.ToInt32(ProductBatches[i]);
+                    int id = Convert.ToInt32(ids[i]);
 
-                    command.Parameters.AddWithValue("@id", productBatch);
+                    command.Parameters.AddWithValue("@id", id);
 
                     command.ExecuteNonQuery();
                 }

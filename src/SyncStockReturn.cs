@@ -39,9 +39,9 @@ namespace RxSolutionSyncApp.APISyncTasks
                 }
                 // Number of passes is the pending count divided by 50, rounded up: 120 pending
                 // returns gives 3 passes, 50 gives 1, 0 gives 0 and exits below.
-                var Requiredcount = (int)Math.Ceiling((decimal)new NewRecordsCheck().NewReturnCount() / 50);
-                var iRet = 1;
-                if (Requiredcount <= 0)
+                var pages = (int)Math.Ceiling((decimal)new NewRecordsCheck().NewReturnCount() / 50);
+                var page = 1;
+                if (pages <= 0)
                 {
                     service.WriteToFile("INFO: No Stock Return Data to Synchronize !!!");
                     return;
@@ -104,16 +104,16 @@ namespace RxSolutionSyncApp.APISyncTasks
                             // next line throws; the inner catch logs only the message and the pass
                             // still counts.
                             DictionaryData dictionarydata = JsonConvert.DeserializeObject<DictionaryData>(response.Content);
-                            var jsondatas = dictionarydata.Data;
-                            var JsonCode = dictionarydata.Code;
+                            var returnData = dictionarydata.Data;
+                            var code = dictionarydata.Code;
                             // The access-denied text is checked before the code, so that reply is
                             // logged as info and no rows are marked.
-                            if (jsondatas == "Endpoint Access Denied")
+                            if (returnData == "Endpoint Access Denied")
                             {
                                 var errorMessage = "INFO: Access Denied - Unable to connect to Remote Server. Please contact Administrator";
                                 service.WriteToFile(errorMessage);
                             }
-                            else if (JsonCode == "200")
+                            else if (code == "200")
                             {
                                 try
                                 {
@@ -148,16 +148,16 @@ namespace RxSolutionSyncApp.APISyncTasks
                         }
 
                         // The counter advances whether the post succeeded or not, so the loop
-                        // always ends after Requiredcount passes.
-                        iRet++;
+                        // always ends after the counted number of passes.
+                        page++;
                     }
                     catch (Exception e)
                     {
                         Console.WriteLine(e);
-                        iRet++;
+                        page++;
                     }
                 }
-                while (iRet <= Requiredcount);
+                while (page <= pages);
             });
         }
         /// <summary>
@@ -185,7 +185,7 @@ namespace RxSolutionSyncApp.APISyncTasks
         /// Takes the return ids as strings and parses each as an int; a non-numeric id throws and
         /// stops the remaining updates, and the error is printed and passed on to the caller.
         /// </summary>
-        public void updateStockReturnTable(List<String> ProductBatches)
+        public void updateStockReturnTable(List<String> ids)
         {
             try
             {
@@ -194,11 +194,11 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                 // One UPDATE per id on a single open connection, without a transaction, so a
                 // failure partway leaves earlier rows marked.
-                for (int i = 0; i < ProductBatches.Count; i++)
+                for (int i = 0; i < ids.Count; i++)
                 {
                     SqlCommand cmd = new SqlCommand("UPDATE [intf_stock_return] SET sync_status = 1 WHERE intf_return_id = @id", conn);
-                    var intvalue = Convert.ToInt32(ProductBatches[i]);
-                    cmd.Parameters.AddWithValue("@id", intvalue);
+                    var id = Convert.ToInt32(ids[i]);
+                    cmd.Parameters.AddWithValue("@id", id);
                     cmd.ExecuteNonQuery();
                 }
                 conn.Close();

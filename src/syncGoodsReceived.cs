@@ -253,21 +253,21 @@ namespace RxSolutionSyncApp.APISyncTasks
             }
         }
         //Updates Sync Status On Goods Received Table
-        public void updateGoodsReceivedTable(List<string> ProductBatches)
+        public void updateGoodsReceivedTable(List<string> ids)
         {
             try
             {
                 /* Set Updared Record Status. */
                 using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
-                int limit = ProductBatches.Count;
+                int limit = ids.Count;
 
                 for (int i = 0; i < limit; i++)
                 {
-                    SqlCommand goods_received_tbl = new SqlCommand("UPDATE [intf_goods_received] SET sync_status = 1 WHERE intf_grn_id = @id", con);
-                    int rowId = Convert.ToInt32(ProductBatches[i]);
-                    goods_received_tbl.Parameters.AddWithValue("@id", rowId);
-                    goods_received_tbl.ExecuteNonQuery();
+                    SqlCommand cmd = new SqlCommand("UPDATE [intf_goods_received] SET sync_status = 1 WHERE intf_grn_id = @id", con);
+                    int rowId = Convert.ToInt32(ids[i]);
+                    cmd.Parameters.AddWithValue("@id", rowId);
+                    cmd.ExecuteNonQuery();
                 }
                 // When an update throws, Close is skipped and the using declaration disposes the
                 // connection.

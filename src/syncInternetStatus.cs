@@ -224,21 +224,21 @@ namespace RxSolutionSyncApp.APISyncTasks
             }
         }
         //Updates Sync Status On Internet Status Table
-        public void updateInternetStatusTable(List<string> ProductBatches)
+        public void updateInternetStatusTable(List<string> ids)
         {
             try
             {
                 /* Set Updared Record Status. */
                 using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
-                int limit = ProductBatches.Count;
+                int limit = ids.Count;
 
                 for (int i = 0; i < limit; i++)
                 {
-                    SqlCommand internet_status_tbl = new SqlCommand("UPDATE [intf_conn_status] SET sync_status = 1 WHERE intf_conn_id = @id", con);
-                    int rowId = Convert.ToInt32(ProductBatches[i]);
-                    internet_status_tbl.Parameters.AddWithValue("@id", rowId);
-                    internet_status_tbl.ExecuteNonQuery();
+                    SqlCommand cmd = new SqlCommand("UPDATE [intf_conn_status] SET sync_status = 1 WHERE intf_conn_id = @id", con);
+                    int rowId = Convert.ToInt32(ids[i]);
+                    cmd.Parameters.AddWithValue("@id", rowId);
+                    cmd.ExecuteNonQuery();
                 }
                 // Not reached if an update throws; the using declaration then disposes the
                 // connection.

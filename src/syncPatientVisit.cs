@@ -224,21 +224,21 @@ namespace RxSolutionSyncApp.APISyncTasks
             }
         }
         //Updates Sync Status On Patient Visit Table
-        public void updatePatientVisitTable(List<string> ProductBatches)
+        public void updatePatientVisitTable(List<string> ids)
         {
             try
             {
                 /* Set Updared Record Status. */
                 using SqlConnection con = new SqlConnection(DatabaseConnection.getLocalConnectionString());
                 con.Open();
-                int limit = ProductBatches.Count;
+                int limit = ids.Count;
 
                 for (int i = 0; i < limit; i++)
                 {
-                    SqlCommand patient_visit_tbl = new SqlCommand("UPDATE [intf_patient_visit] SET sync_status = 1 WHERE intf_visit_id = @id", con);
-                    int rowId = Convert.ToInt32(ProductBatches[i]);
-                    patient_visit_tbl.Parameters.AddWithValue("@id", rowId);
-                    patient_visit_tbl.ExecuteNonQuery();
+                    SqlCommand cmd = new SqlCommand("UPDATE [intf_patient_visit] SET sync_status = 1 WHERE intf_visit_id = @id", con);
+                    int rowId = Convert.ToInt32(ids[i]);
+                    cmd.Parameters.AddWithValue("@id", rowId);
+                    cmd.ExecuteNonQuery();
                 }
                 // Skipped if any update throws; the using declaration then disposes the
                 // connection.
