@@ -35,13 +35,13 @@ namespace RxSolutionSyncApp.APISyncTasks
                     // string, so a semicolon in any setting would split or change the string.
                     string connetionString = "Data Source=" + DATABASE_SOURCE + ";Initial Catalog=" + DATABASE_NAME + ";Persist Security Info=True;User ID=" + DBUSER + ";Password=" + DBPASSWORD;
 
-                    string proc_updatePackSize = "select * from sysobjects where type='P' and name='UpdateProductPackSize'";
+                    string procedureQuery = "select * from sysobjects where type='P' and name='UpdateProductPackSize'";
 
                     string tableTypeQuery = "SELECT * FROM sys.types WHERE is_table_type = 1 AND name = 'CatalogTableType'";
 
-                    string Rx_Trigger_Procedure = "select * from sysobjects where type='P' and name='RXTriggerProcedure'";
+                    string triggerProcedureQuery = "select * from sysobjects where type='P' and name='RXTriggerProcedure'";
 
-                    string CreateInterfaceTables = "select * from sysobjects where type='P' and name='CreateInterfaceTables'";
+                    string createInterfaceProcedureQuery = "select * from sysobjects where type='P' and name='CreateInterfaceTables'";
 
                     bool procedureExist = false;
                     bool tableTypeExist = false;
@@ -90,7 +90,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                         }
 
 
-                        using (SqlCommand command = new SqlCommand(proc_updatePackSize, connection))
+                        using (SqlCommand command = new SqlCommand(procedureQuery, connection))
                         {
                             using (var reader = command.ExecuteReader())
                             {
@@ -102,9 +102,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 reader.Close();
 
                                 if(procedureExist == false) {
-                                    // This refers to the static member of NpcBatchFile holding the
-                                    // CREATE script, not the local query string of the same name
-                                    // declared above.
                                     SqlCommand myCommand = new SqlCommand(NpcBatchFile.proc_updatePackSize, connection);
                                     myCommand.CommandType = CommandType.Text;
                                     myCommand.ExecuteNonQuery();
@@ -120,7 +117,7 @@ namespace RxSolutionSyncApp.APISyncTasks
 
                             }
                         }
-                            using (SqlCommand command = new SqlCommand(Rx_Trigger_Procedure, connection))
+                            using (SqlCommand command = new SqlCommand(triggerProcedureQuery, connection))
                         {
                             using (var reader = command.ExecuteReader())
                             {
@@ -132,8 +129,6 @@ namespace RxSolutionSyncApp.APISyncTasks
                                 reader.Close();
 
                                 if(triggerProcedureExist == false) {
-                                    // As above, this uses the static CREATE script, not the local
-                                    // existence check called Rx_Trigger_Procedure.
                                     SqlCommand myCommand = new SqlCommand(NpcBatchFile.Rx_Trigger_Procedure, connection);
                                     myCommand.CommandType = CommandType.Text;
                                     myCommand.ExecuteNonQuery();
@@ -150,7 +145,7 @@ namespace RxSolutionSyncApp.APISyncTasks
                             }
                         }
 
-                        using (SqlCommand command = new SqlCommand(CreateInterfaceTables, connection))
+                        using (SqlCommand command = new SqlCommand(createInterfaceProcedureQuery, connection))
                         {
                             using (var reader = command.ExecuteReader())
                             {
