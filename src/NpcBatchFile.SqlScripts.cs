@@ -1,8 +1,3 @@
-using System;
-using System.Configuration;
-using System.Data.SqlClient;
-using System.Linq;
-
 namespace RxSolutionSyncApp.APISyncTasks
 {
     partial class NpcBatchFile

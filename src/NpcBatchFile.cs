@@ -2,12 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
-using System.Linq;
-using System.Management;
 using System.Threading.Tasks;
-using RestSharp;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using RxSolutionSyncApp.GenericTasks;
 
 namespace RxSolutionSyncApp.APISyncTasks

@@ -1,4 +1,3 @@
-using RxSolutionSyncApp.config;
 using RxSolutionSyncApp.GenericTasks;
 using System;
 using System.Data.SqlClient;

@@ -7,9 +7,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.Threading.Tasks;
-using System.Timers;
 
 namespace RxSolutionSyncApp.APISyncTasks
 {
